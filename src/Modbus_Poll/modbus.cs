@@ -109,7 +109,8 @@ namespace Modbus_Poll
                 sp.WriteTimeout = WriteTimeout;
                 sp.DtrEnable = true;
                 sp.RtsEnable = true;
-                sp.ParityReplace = 0;
+                // Mono's SerialPort does not implement ParityReplace and throws; the port still works.
+                try { sp.ParityReplace = 0; } catch (NotImplementedException) { }
                 checkStationID = CheckSlaveID;
 
                 // The post-decrement gives 3 attempts. The sleep happens only between attempts,
