@@ -1,5 +1,4 @@
 using System.Drawing;
-using System.Reflection;
 using System.Windows.Forms;
 
 namespace BRADEMEX
@@ -340,15 +339,6 @@ namespace BRADEMEX
             MainMenuStrip = menuStripMain;
             Load += FormMain_Load;
             FormClosed += Main_FormClosed;
-
-            // Each control and menu item is named after its field.
-            foreach (FieldInfo f in typeof(FormMain).GetFields(BindingFlags.Instance | BindingFlags.NonPublic))
-            {
-                if (f.GetValue(this) is Control c)
-                    c.Name = f.Name;
-                else if (f.GetValue(this) is ToolStripItem t)
-                    t.Name = f.Name;
-            }
         }
     }
 }
