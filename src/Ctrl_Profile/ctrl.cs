@@ -27,8 +27,11 @@ namespace Ctrl_Profile
         // Unit
         public static byte unitTargetStationID = 1;
         public static int unitTargetStationID_Last = -1;
-        public static bool unitEnableOutput1, unitEnableOutput2;
-        public static bool unitOutputCurrent1, unitOutputCurrent2;
+        // Read from factoryOutputMask, so they follow every read of it (modbus.Open reads it directly).
+        public static bool unitEnableOutput1 { get { return (factoryOutputMask & (ushort)IOmode.Output1Off) == 0; } }
+        public static bool unitEnableOutput2 { get { return (factoryOutputMask & (ushort)IOmode.Output2Off) == 0; } }
+        public static bool unitOutputCurrent1 { get { return (factoryOutputMask & (ushort)IOmode.Output1Current) != 0; } }
+        public static bool unitOutputCurrent2 { get { return (factoryOutputMask & (ushort)IOmode.Output2Current) != 0; } }
         public static bool unitTemperatureC2F, unitiAQVOC2CO, unitEvalMode;
         public static ushort unitSenseAirABCPeriod;
 
@@ -146,10 +149,6 @@ namespace Ctrl_Profile
                 || !modbus.ReadUInt16(unitTargetStationID, (ushort)CTRL_PROFILE_MODBUS.FACTORY_WHICH_INPUT_CHANNEL_AVAILABLE, 2, ref channel))
                 return false;
             factoryChannelMask = ((uint)channel[1] << 16) | channel[0];
-            unitEnableOutput1 = (factoryOutputMask & (ushort)IOmode.Output1Off) == 0;
-            unitEnableOutput2 = (factoryOutputMask & (ushort)IOmode.Output2Off) == 0;
-            unitOutputCurrent1 = (factoryOutputMask & (ushort)IOmode.Output1Current) != 0;
-            unitOutputCurrent2 = (factoryOutputMask & (ushort)IOmode.Output2Current) != 0;
             return true;
         }
 
