@@ -198,7 +198,7 @@ namespace BRADEMEX
     private void display_matrix_raw(ushort[] values, uint mask)
     {
       uint bit = 1;
-      for(int i = 0; i < 7; i++)
+      for(int i = 0; i < values.Length; i++)
       {
         if((mask & bit) == 0){
           if(!Single.IsNaN(values[i])) {
