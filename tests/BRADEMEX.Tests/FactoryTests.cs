@@ -50,13 +50,6 @@ namespace BRADEMEX.Tests
             return seen;
         }
 
-        static ushort[] Regs(ushort reg, ushort count)
-        {
-            var v = new ushort[count];
-            Assert.True(modbus.ReadUInt16(1, reg, count, ref v), modbus.modbusStatus);
-            return v;
-        }
-
         static ToolStripItem DacItem(FormMain f)
         {
             return Get<ToolStripMenuItem>(f, "fileToolStripMenuItem").DropDownItems.Cast<ToolStripItem>().FirstOrDefault(i => i.Text == "Set DAC Calib Points");

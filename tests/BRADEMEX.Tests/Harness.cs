@@ -138,6 +138,14 @@ namespace BRADEMEX.Tests
             return texts;
         }
 
+        /// <summary>Registers read through the program's link, at station (the target station when 0).</summary>
+        public static ushort[] Regs(ushort reg, ushort count = 1, byte station = 0)
+        {
+            var v = new ushort[count];
+            Assert.True(modbus.ReadUInt16(station == 0 ? ctrl.unitTargetStationID : station, reg, count, ref v), modbus.modbusStatus);
+            return v;
+        }
+
         public static void Click(object o, string button)
         {
             Get<Button>(o, button).PerformClick();

@@ -16,13 +16,6 @@ namespace BRADEMEX.Tests
     {
         static readonly string LogFile = Path.Combine(Path.GetTempPath(), "recode_001.csv");
 
-        static ushort Reg(ushort reg)
-        {
-            ushort v = 0;
-            Assert.True(modbus.ReadSingleUInt16(ctrl.unitTargetStationID, reg, ref v), modbus.modbusStatus);
-            return v;
-        }
-
         static List<Series> AllSeries(FormMain f)
         {
             return Get<List<Series>>(Get<Chart>(f, "plot_chart").Series, "list");
@@ -59,7 +52,7 @@ namespace BRADEMEX.Tests
                     Assert.Equal(2, quantity.SelectedIndex);
                     Assert.Equal("CO2 (ppm)", AllSeries(f)[0].Name);
                     quantity.SelectedIndex = 3;
-                    Assert.Equal(3, Reg(144));
+                    Assert.Equal(3, Regs(144)[0]);
                     Assert.Equal("ppb", Get<Label>(f, "labelQuantity1").Text);
 
                     var upper = Get<NumericUpDown>(f, "numericUpDownLevelUpper1");
@@ -96,12 +89,12 @@ namespace BRADEMEX.Tests
                 var f = Open(unit.Port);
                 try
                 {
-                    Assert.Equal(1, Reg(144));
-                    Assert.Equal(3, Reg(176));
+                    Assert.Equal(1, Regs(144)[0]);
+                    Assert.Equal(3, Regs(176)[0]);
                     var combo = Get<ComboBox>(f, "comboBoxQuantity1");
                     Assert.Equal(new[] { "Humidity", "VOC", "CO", "HCHO" }, combo.Items.Cast<string>());
                     combo.SelectedIndex = 2;
-                    Assert.Equal(4, Reg(144));
+                    Assert.Equal(4, Regs(144)[0]);
                     Assert.Equal("ppm", Get<Label>(f, "labelQuantity1").Text);
                     unit.Set("144 u16 5", "176 u16 1");
                     Click(f, "buttonOutputRead1");

@@ -12,13 +12,6 @@ namespace BRADEMEX.Tests
 {
     public class SettingTests
     {
-        static ushort Reg(byte station, ushort reg)
-        {
-            ushort v = 0;
-            Assert.True(modbus.ReadSingleUInt16(station, reg, ref v), modbus.modbusStatus);
-            return v;
-        }
-
         /// <summary>Runs action, answering each modal dialog but AckBoxes once; returns how many.</summary>
         static int Answer(Action action, Action<Form> answer)
         {
@@ -113,7 +106,7 @@ namespace BRADEMEX.Tests
                     {
                         Click(f, "buttonSettingCO2_ADC");
                         Assert.Equal(on, co2.ActiveState);
-                        Assert.Equal(on ? 1 : 0, Reg(1, 1044));
+                        Assert.Equal(on ? 1 : 0, Regs(1044, 1, 1)[0]);
                     }
 
                     // The unit's frame (8-E-1) differs from the link's (8-N-1): Apply reopens the link.
@@ -126,10 +119,10 @@ namespace BRADEMEX.Tests
                     Get<Timer>(f, "timerDisplay").Stop();
                     id.Value = 5;
                     Assert.Equal(1, Answer(() => Click(f, "buttonSettingApply"), d => Press(d, "No")));
-                    Assert.Equal(1, Reg(1, 128));
+                    Assert.Equal(1, Regs(128, 1, 1)[0]);
                     Assert.Equal(1, ctrl.unitTargetStationID);
                     Assert.Equal(1, Answer(() => Click(f, "buttonSettingApply"), d => Press(d, "Yes")));
-                    Assert.Equal(5, Reg(5, 128));
+                    Assert.Equal(5, Regs(128, 1, 5)[0]);
                 }
                 finally { f.Close(); }
             }
@@ -152,7 +145,7 @@ namespace BRADEMEX.Tests
                         bool valid = n >= 1 && n <= 247;
                         Assert.Equal(valid ? "" : "INVALID MODBUS ID\n", Acks(() => Click(f, "buttonSettingApply")));
                         Assert.Equal(valid ? n : before, ctrl.unitTargetStationID);
-                        Assert.Equal(ctrl.unitTargetStationID, Reg(ctrl.unitTargetStationID, 128));
+                        Assert.Equal(ctrl.unitTargetStationID, Regs(128, 1, ctrl.unitTargetStationID)[0]);
                     }
                 }
                 finally { f.Close(); }
