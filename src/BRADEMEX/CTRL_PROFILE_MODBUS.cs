@@ -1,5 +1,3 @@
-using System;
-
 namespace BRADEMEX
 {
     /// <summary>
@@ -8,10 +6,7 @@ namespace BRADEMEX
     /// </summary>
     public enum CTRL_PROFILE_MODBUS
     {
-        UNIT_MODEL_NAME = 64,
-        UNIT_SERIAL_NO = 80,
         UNIT_FW_VERSION = 96,
-        UNIT_FW_CHECKSUM = 112,
         UNIT_STATION_ID = 128,
         UNIT_BAUD_RATE = 129,
         UNIT_FRAME_TYPE = 130,
@@ -34,7 +29,7 @@ namespace BRADEMEX
         ENG2_CUSTOM_SWITCH = 40986,             // 0xCACA = active
     }
 
-    /// <summary>Bits of ctrl.factoryOutputMask; a cleared bit turns the feature on.</summary>
+    /// <summary>Bits of ctrl.factoryOutputMask: a cleared Off, iaqOC2 or TemperatureC2F bit turns that on; a set Current bit makes the output a current one.</summary>
     public enum IOmode : ushort
     {
         Output1Off = 0x0001,
@@ -43,21 +38,11 @@ namespace BRADEMEX
         Output2Current = 0x0008,
         iaqOC2 = 0x0010,
         TemperatureC2F = 0x0020,
-        RS485Off = 0x8000,
     }
 
     /// <summary>Bits of ctrl.factoryChannelMask; bits 0..5 set = that quantity is absent.</summary>
     public enum Quantity : uint
     {
-        temperature = 0x0001,
-        humidity = 0x0002,
-        co2 = 0x0004,
-        voc = 0x0008,
-        co = 0x0010,
-        hcho = 0x0020,
-        co2_drift_correction = 0x0040,
-        co2_correction_off = 0x0080,
-        co2_honeywell = 0x0100,
         senseair_abc_period = 0x0200,
     }
 
