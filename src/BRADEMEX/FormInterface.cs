@@ -14,10 +14,6 @@ namespace BRADEMEX
     /// </summary>
     public class FormInterface : Form
     {
-        // Indexed by the frame type, the order of FormMain.dataTypes.
-        private static Parity[] DataParity = new Parity[6] { Parity.None, Parity.None, Parity.Even, Parity.Even, Parity.Odd, Parity.Odd };
-        private static StopBits[] DataStopBits = new StopBits[6] { StopBits.One, StopBits.Two, StopBits.One, StopBits.Two, StopBits.One, StopBits.Two };
-
         private ComboBox comboBoxPort = new ComboBox { Name = "comboBoxPort" };
         private ComboBox comboBoxBaudRate = new ComboBox { Name = "comboBoxBaudRate", DropDownStyle = ComboBoxStyle.DropDownList };
         private ComboBox comboBoxFrameType = new ComboBox { Name = "comboBoxFrameType", DropDownStyle = ComboBoxStyle.DropDownList };
@@ -75,8 +71,8 @@ namespace BRADEMEX
             ctrl.portName = comboBoxPort.Text;
             ctrl.portRate = FormMain.baudrates[comboBoxBaudRate.SelectedIndex];
             ctrl.portDataType = FormMain.dataTypes[frame];
-            ctrl.portParity = DataParity[frame];
-            ctrl.portStopBits = DataStopBits[frame];
+            ctrl.portParity = FormMain.dataParity[frame];
+            ctrl.portStopBits = FormMain.dataStopBits[frame];
             ctrl.unitTargetStationID = (byte)numericUpDownStationID.Value;
             ctrl.port485 = checkBox485.Checked;
             if (modbus.Open(ctrl.portName, ctrl.portRate, 8, ctrl.portParity, ctrl.portStopBits, ctrl.portReadTimeout, ctrl.portWriteTimeout, ctrl.portMaxTrial, ctrl.port485))

@@ -33,6 +33,9 @@ namespace BRADEMEX
         OutputConfig[] OutputCfg = new OutputConfig[2];
         public static int[] baudrates = { 9600, 19200, 38400, 57600, 115200 };
         public static string[] dataTypes = { "8-N-1", "8-N-2", "8-E-1", "8-E-2", "8-O-1", "8-O-2" };
+        // Parity and stop bits of each frame type, in the order of dataTypes.
+        public static Parity[] dataParity = { Parity.None, Parity.None, Parity.Even, Parity.Even, Parity.Odd, Parity.Odd };
+        public static StopBits[] dataStopBits = { StopBits.One, StopBits.Two, StopBits.One, StopBits.Two, StopBits.One, StopBits.Two };
         // Analog output ranges, in volts and milliamperes.
         string[] voltage_ranges = { "0-5V", "0-10V", "1-5V" };
         short[] voltage_ranges_min = { 0, 0, 1 };
@@ -147,16 +150,13 @@ namespace BRADEMEX
                 }
             }
 
-            // The link settings; parity and stop bits follow the frame type, in the order of
-            // dataTypes.
-            Parity[] DataParity = new Parity[6] { Parity.None, Parity.None, Parity.Even, Parity.Even, Parity.Odd, Parity.Odd };
-            StopBits[] DataStopBits = new StopBits[6] { StopBits.One, StopBits.Two, StopBits.One, StopBits.Two, StopBits.One, StopBits.Two };
+            // The link settings; parity and stop bits follow the frame type.
             Ctrl_Profile.ctrl.portName = ini_get("portName", Ctrl_Profile.ctrl.portName);
             Ctrl_Profile.ctrl.portRate = int.Parse(ini_get("portRate", Ctrl_Profile.ctrl.portRate.ToString()));
             Ctrl_Profile.ctrl.portDataType = ini_get("portDataType", Ctrl_Profile.ctrl.portDataType);
             int frame = Array.IndexOf(dataTypes, Ctrl_Profile.ctrl.portDataType);
-            Ctrl_Profile.ctrl.portParity = DataParity[frame];
-            Ctrl_Profile.ctrl.portStopBits = DataStopBits[frame];
+            Ctrl_Profile.ctrl.portParity = dataParity[frame];
+            Ctrl_Profile.ctrl.portStopBits = dataStopBits[frame];
             Ctrl_Profile.ctrl.port485 = bool.Parse(ini_get("port485", Ctrl_Profile.ctrl.port485.ToString()));
             Ctrl_Profile.ctrl.unitTargetStationID = byte.Parse(ini_get("station", Ctrl_Profile.ctrl.unitTargetStationID.ToString()));
             plot_start = bool.Parse(ini_get("plotStart", "False"));

@@ -206,13 +206,19 @@ namespace Ctrl_Profile
                 && modbus.WriteUInt16(unitTargetStationID, (ushort)CTRL_PROFILE_MODBUS.UNIT_STATION_ID, 3, new ushort[] { id, baud, frame });
         }
 
-        public static bool brademex_co2_get_ADC(ref bool active)
+        /// <summary>An on/off register: 1 = active.</summary>
+        private static bool read_active(CTRL_PROFILE_MODBUS reg, ref bool active)
         {
             ushort value = 0;
-            if (!modbus.ReadSingleUInt16(unitTargetStationID, (ushort)CTRL_PROFILE_MODBUS.CO2_ADC_CORRECTION, ref value))
+            if (!modbus.ReadSingleUInt16(unitTargetStationID, (ushort)reg, ref value))
                 return false;
             active = (value == 1);
             return true;
+        }
+
+        public static bool brademex_co2_get_ADC(ref bool active)
+        {
+            return read_active(CTRL_PROFILE_MODBUS.CO2_ADC_CORRECTION, ref active);
         }
 
         public static bool brademex_co2_set_ADC(bool active)
@@ -222,11 +228,7 @@ namespace Ctrl_Profile
 
         public static bool brademex_front_filter_active_get(ref bool active)
         {
-            ushort value = 0;
-            if (!modbus.ReadSingleUInt16(unitTargetStationID, (ushort)CTRL_PROFILE_MODBUS.FRONT_FILTER_ACTIVE, ref value))
-                return false;
-            active = (value == 1);
-            return true;
+            return read_active(CTRL_PROFILE_MODBUS.FRONT_FILTER_ACTIVE, ref active);
         }
 
         public static bool brademex_front_filter_get(int n, ref ushort ms)
