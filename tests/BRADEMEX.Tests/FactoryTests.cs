@@ -2,7 +2,6 @@ using System;
 using System.Drawing;
 using System.IO;
 using System.Linq;
-using System.Reflection;
 using System.Windows.Forms;
 using ClosedXML.Excel;
 using Ctrl_Profile;
@@ -36,14 +35,8 @@ namespace BRADEMEX.Tests
             string seen = "";
             WithDialog<Form>(action, d =>
             {
-                var fd = d.GetType().GetField("owner", BindingFlags.Instance | BindingFlags.NonPublic)?.GetValue(d) as FileDialog;
-                Func<string, object> field = n => typeof(FileDialog).GetField(n, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(fd);
-                if (fd != null)
-                {
-                    ((ComboBox)field("fileNameComboBox")).Text = file;
-                    ((Button)field("openSaveButton")).PerformClick();
+                if (AnswerFile(d, file))
                     return;
-                }
                 seen += d.GetType().Name + ": " + string.Join(" ", d.Controls.OfType<Label>().Select(l => l.Text)) + "\n";
                 d.Close();
             });

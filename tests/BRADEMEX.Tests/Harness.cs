@@ -146,6 +146,18 @@ namespace BRADEMEX.Tests
             return v;
         }
 
+        /// <summary>When d is the form of one of Mono's file dialogs, types file into it and presses Open/Save.</summary>
+        public static bool AnswerFile(Form d, string file)
+        {
+            var fd = d.GetType().GetField("owner", BindingFlags.Instance | BindingFlags.NonPublic)?.GetValue(d) as FileDialog;
+            if (fd == null)
+                return false;
+            Func<string, object> field = n => typeof(FileDialog).GetField(n, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(fd);
+            ((ComboBox)field("fileNameComboBox")).Text = file;
+            ((Button)field("openSaveButton")).PerformClick();
+            return true;
+        }
+
         public static void Click(object o, string button)
         {
             Get<Button>(o, button).PerformClick();

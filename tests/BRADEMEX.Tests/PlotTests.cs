@@ -176,16 +176,9 @@ namespace BRADEMEX.Tests
                     Tab(f, 0);
                     Get<Timer>(f, "timerDisplay").Stop();
                     string saved = Path.Combine(Path.GetTempPath(), "saved-log-" + Guid.NewGuid() + ".csv");
-                    // Mono's SaveFileDialog: type the name into its file name box and press Save, once.
-                    var seen = new HashSet<Form>();
-                    WithDialog<Form>(() => Click(f, "maxtest"), d =>
-                    {
-                        if (!seen.Add(d))
-                            return;
-                        d.Controls.OfType<ComboBox>().First(c => c.GetType() == typeof(ComboBox) && !c.Text.Contains("*")).Text = saved;
-                        d.Controls.OfType<Button>().First(b => b.Text == "Save").PerformClick();
-                    });
-                    Assert.Single(seen);
+                    int answered = 0;
+                    WithDialog<Form>(() => Click(f, "maxtest"), d => answered += AnswerFile(d, saved) ? 1 : 0);
+                    Assert.Equal(1, answered);
                     Assert.Equal(log, File.ReadAllText(saved, Encoding.Unicode));
                     File.Delete(saved);
                 }
