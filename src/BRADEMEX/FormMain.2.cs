@@ -92,16 +92,14 @@ namespace BRADEMEX
     }
 
     /// <summary>
-    /// Each tick reads four measurement floats and sends them to the active tab and the plot. It is
+    /// Each tick reads six measurement floats and sends them to the active tab and the plot. It is
     /// skipped while the port is retrying its open or an echo test is running. A failed read stops
     /// the timer and reports the error.
     /// </summary>
     private void timerDisplay_Tick(object sender, EventArgs e)
     {
       if(!Modbus_Poll.modbus.TryOpenNow && !bModbusEchoTest_Enable) {
-        // Only four values come back here, while timerDisplay_Enable reads six, so a quantity
-        // index of 4 or more would go out of range on this path.
-        float[] display_values = new float[4];
+        float[] display_values = new float[6];
         float[] values = display_values;
         float[] fvalues = new float[4];
         float[] eng3_values = fvalues;
@@ -136,11 +134,10 @@ namespace BRADEMEX
             else {
               float rd_diff = 0;
               if(Modbus_Poll.modbus.ReadSingleFloat(Ctrl_Profile.ctrl.unitTargetStationID, 24, ref rd_diff)) {
-                // Slots 0 to 3 hold measurements, slot 6 holds the float at register 24, and slots
-                // 4 and 5 stay 0.
+                // Slots 0 to 5 hold measurements and slot 6 holds the float at register 24.
                 float[] rd_values = new float[7];
                 rd_values[6] = rd_diff;
-                for(int i = 0; i < 4; i++)
+                for(int i = 0; i < 6; i++)
                   rd_values[i] = values[i];
                 display_matrix(rd_values, Ctrl_Profile.ctrl.factoryChannelMask);
               }

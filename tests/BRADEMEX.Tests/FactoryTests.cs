@@ -98,10 +98,10 @@ namespace BRADEMEX.Tests
 
                 var dpms = Get<DPM[]>(f, "DPMs");
                 Tick(f);
-                Assert.Equal("0.50 23.5 45.0 650 120 0.00 0", string.Join(" ", dpms.Select(d => d.Value)));
+                Assert.Equal("0.50 23.5 45.0 650 120 1.50 30", string.Join(" ", dpms.Select(d => d.Value)));
                 Get<CheckBox>(f, "checkBoxRawADC").Checked = true;
                 Tick(f);
-                Assert.Equal("1200 2300 3400 450 560 0.00 0", string.Join(" ", dpms.Select(d => d.Value)));
+                Assert.Equal("1200 2300 3400 450 560 1.50 30", string.Join(" ", dpms.Select(d => d.Value)));
 
                 unit.Set("1024 u16 0x0400", "1025 u16 1");   // in DAC output mode
                 ctrl.factoryCalibDacEnabled = true;

@@ -54,6 +54,9 @@ namespace BRADEMEX.Tests
                     quantity.SelectedIndex = 3;
                     Assert.Equal(3, Regs(144)[0]);
                     Assert.Equal("ppb", Get<Label>(f, "labelQuantity1").Text);
+                    quantity.SelectedIndex = 4;
+                    Tick(f);
+                    Assert.Equal("1.5ppm", Get<Label>(f, "labelValue1").Text);
 
                     var upper = Get<NumericUpDown>(f, "numericUpDownLevelUpper1");
                     var lower = Get<NumericUpDown>(f, "numericUpDownLevelLower1");
