@@ -37,7 +37,7 @@ namespace BRADEMEX
             plot_need_init = true;
           }
         }
-        else {
+        else if(_plot_channel_num == 2) {
           if(_plot_ch_name[0] != Ctrl_Profile.ctrl.physical_quantitys[Ctrl_Profile.ctrl.quantity_mb_idx_to_sel(OutputCfg[0].phyQuantity)]) {
             plot_need_init = true;
           }

@@ -107,6 +107,23 @@ namespace BRADEMEX.Tests
             }
         }
 
+        // Both analog outputs off (RS-485 only): nothing is plotted, and tabs still change.
+        [Fact]
+        public void BothOutputsOffTabsChange()
+        {
+            using (var unit = new Unit("784 u16 0x0023"))
+            {
+                var f = Open(unit.Port);
+                try
+                {
+                    Tab(f, 1);
+                    Tab(f, 0);
+                    Assert.Empty(AllSeries(f));
+                }
+                finally { f.Close(); }
+            }
+        }
+
         [Fact]
         public void Job5_PlotMenuSetsLogIntervalLocksTabAndFreezesAxis()
         {
