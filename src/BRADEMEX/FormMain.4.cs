@@ -271,7 +271,8 @@ namespace BRADEMEX
         /// <summary>
         /// Sets up one line a channel, named by its quantity and unit (the log's column header),
         /// and starts a new log. The x axis starts at xStart and moves by xStep a sample; the
-        /// chart draws every line in one width, so lineWidth is not used.
+        /// chart draws every line in one width, so lineWidth is not used. The y axis starts at
+        /// yMin..yMax and plot_add widens it to take in each point.
         /// </summary>
         private void plot_init(string[] names, string[] units, Color[] colors, int xStart, int lineWidth, int xStep, double yMin, double yMax)
         {
@@ -305,6 +306,11 @@ namespace BRADEMEX
             for (int ch = 0; ch < _plot_channel_num; ch++)
             {
                 plot_chart.Series[ch].Points.AddXY(_plot_x, values[ch]);
+                var axisY = plot_chart.ChartAreas[0].AxisY;
+                if (values[ch] < axisY.Minimum)
+                    axisY.Minimum = values[ch];
+                if (values[ch] > axisY.Maximum)
+                    axisY.Maximum = values[ch];
                 if (plot_chart.Series[ch].Points.Count > PLOT_WINDOW)
                     plot_chart.Series[ch].Points.RemoveAt(0);
             }

@@ -51,6 +51,7 @@ namespace BRADEMEX.Tests
                     var quantity = Get<ComboBox>(f, "comboBoxQuantity1");
                     Assert.Equal(2, quantity.SelectedIndex);
                     Assert.Equal("CO2 (ppm)", AllSeries(f)[0].Name);
+                    Assert.True(Get<Chart>(f, "plot_chart").ChartAreas[0].AxisY.Maximum >= 650);
                     quantity.SelectedIndex = 3;
                     Assert.Equal(3, Regs(144)[0]);
                     Assert.Equal("ppb", Get<Label>(f, "labelQuantity1").Text);
