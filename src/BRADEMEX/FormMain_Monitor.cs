@@ -158,9 +158,7 @@ namespace BRADEMEX
 
                     foreach (string file in files)
                     {
-                        // GetFiles returns full paths while newFileName is only a name, so this
-                        // comparison decides whether the extra copy runs.
-                        if(file==newFileName)
+                        if(Path.GetFileName(file)==newFileName)
                         {
                             newFileName = Path.GetFileName(file);
                             desFilePath= Path.Combine(destinationPath, newFileName);

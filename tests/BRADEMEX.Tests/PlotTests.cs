@@ -196,12 +196,13 @@ namespace BRADEMEX.Tests
 
                     Tab(f, 0);
                     Get<Timer>(f, "timerDisplay").Stop();
-                    string saved = Path.Combine(Path.GetTempPath(), "saved-log-" + Guid.NewGuid() + ".csv");
+                    string dir = Path.Combine(Path.GetTempPath(), "saved-log-" + Guid.NewGuid()), saved = Path.Combine(dir, "log.csv");
                     int answered = 0;
                     WithDialog<Form>(() => Click(f, "maxtest"), d => answered += AnswerFile(d, saved) ? 1 : 0);
                     Assert.Equal(1, answered);
                     Assert.Equal(log, File.ReadAllText(saved, Encoding.Unicode));
-                    File.Delete(saved);
+                    Assert.Equal(log, File.ReadAllText(Path.Combine(dir, "recode_001.csv"), Encoding.Unicode));
+                    Directory.Delete(dir, true);
                 }
                 finally { f.Close(); }
                 using (new FileStream(LogFile, FileMode.Open, FileAccess.Write, FileShare.None)) { }
