@@ -19,7 +19,7 @@ namespace BRADEMEX
         FACTORY_COMMAND = 1024,
         FACTORY_COMMAND_VALUE = 1025,
         FACTORY_SYSTEM_STATUS = 1026,
-        FACTORY_ESP32_FOLLOWED_BY_EVAL_MODE = 1040,
+        FACTORY_ESP32_FOLLOWED_BY_EVAL_MODE = 1040,    // not 0 = evaluation mode
         SENSE_AIR_ABC_PERIOD = 1042,
         CO2_ADC_CORRECTION = 1044,              // 1 = active
         FACTORY_DAC_POINTS = 1100,              // FACTORY_DAC_POINT_COUNT registers

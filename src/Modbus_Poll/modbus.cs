@@ -158,7 +158,7 @@ namespace Modbus_Poll
                     {
                         modbus.ReadSingleUInt16(Ctrl_Profile.ctrl.unitTargetStationID, (int)BRADEMEX.CTRL_PROFILE_MODBUS.SENSE_AIR_ABC_PERIOD, ref Ctrl_Profile.ctrl.unitSenseAirABCPeriod);
                     }
-                    Ctrl_Profile.ctrl.unitEvalMode = false;
+                    Ctrl_Profile.ctrl.unitEvalMode = ESP32_Followed_By_Eval != 0;
                 }
                 else
                 {

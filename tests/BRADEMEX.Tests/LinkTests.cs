@@ -78,6 +78,13 @@ namespace BRADEMEX.Tests
                 Assert.False(modbus.IsOpen());
                 Assert.False(ctrl.portOpen);
                 Assert.Equal("Open", menu.Text);
+
+                // A unit in evaluation mode is set to °C.
+                unit.Set("1040 u16 1");
+                menu.PerformClick();
+                Assert.Equal(new ushort[] { 0x0201, 0 }, Regs(1024, 2));
+                Assert.False(Get<CheckBox>(f, "checkBoxDegreeFahrenheit").Checked);
+                menu.PerformClick();
                 f.Close();
 
                 // Nobody answers at station 9.
