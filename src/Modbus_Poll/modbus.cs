@@ -1181,6 +1181,8 @@ namespace Modbus_Poll
                 {
                     sp.DiscardOutBuffer();
                     sp.DiscardInBuffer();
+                    // An exception reply shrinks the buffer to 5 bytes; each attempt starts at full length.
+                    System.Array.Resize<byte>(ref response, 5 + 2 * registers);
 
                     //Build outgoing modbus message:
                     BuildMessage(address, (byte)3, start, registers, ref message);
