@@ -312,8 +312,8 @@ namespace BRADEMEX
             try
             {
                 
-                // Kills every running EXCEL process on this machine, including workbooks the user
-                // has open, before a new Interop instance opens the file.
+                // Ends any hidden EXCEL process left running (the user's own windows stay) before a
+                // new Interop instance opens the file.
                 CloseProcess("EXCEL");
                 Microsoft.Office.Interop.Excel.Application excel = new Microsoft.Office.Interop.Excel.ApplicationClass();
                 Workbook xBk = excel.Workbooks.Open(FilePath);
@@ -460,8 +460,8 @@ namespace BRADEMEX
         private void ENG3buttonStart_Click(object sender, EventArgs e)
         {
             int ExcelNumner = 0;
-            // Clears any Excel instance left running so the workbook can be opened again for
-            // writing.
+            // Clears any hidden Excel instance left running so the workbook can be opened again
+            // for writing.
             CloseProcess("EXCEL");
             ENG3buttonStart.Enabled = false;
             if (ENG3_WriteExcelDate(ENG3ExcelFilePath) == true)
@@ -610,7 +610,7 @@ namespace BRADEMEX
         {
             Process[] Processes = Process.GetProcessesByName(P_str_Process);
             foreach (Process T in Processes)
-            { T.Kill(); }
+            { if (T.MainWindowHandle == IntPtr.Zero) T.Kill(); }
         }
         private void ENG3buttonMNF_Done_Click(object sender, EventArgs e)
         {
