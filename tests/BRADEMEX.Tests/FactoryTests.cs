@@ -29,20 +29,6 @@ namespace BRADEMEX.Tests
             return f;
         }
 
-        /// <summary>Mono's file dialog gets file and Open; any other is closed and listed by its labels.</summary>
-        static string Dialogs(Action action, string file = null)
-        {
-            string seen = "";
-            WithDialog<Form>(action, d =>
-            {
-                if (AnswerFile(d, file))
-                    return;
-                seen += d.GetType().Name + ": " + string.Join(" ", d.Controls.OfType<Label>().Select(l => l.Text)) + "\n";
-                d.Close();
-            });
-            return seen;
-        }
-
         static ToolStripItem DacItem(FormMain f)
         {
             return Get<ToolStripMenuItem>(f, "fileToolStripMenuItem").DropDownItems.Cast<ToolStripItem>().FirstOrDefault(i => i.Text == "Set DAC Calib Points");

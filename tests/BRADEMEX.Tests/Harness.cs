@@ -158,6 +158,20 @@ namespace BRADEMEX.Tests
             return true;
         }
 
+        /// <summary>Mono's file dialog gets file and Open; any other is closed and listed by its labels.</summary>
+        public static string Dialogs(Action action, string file = null)
+        {
+            string seen = "";
+            WithDialog<Form>(action, d =>
+            {
+                if (AnswerFile(d, file))
+                    return;
+                seen += d.GetType().Name + ": " + string.Join(" ", d.Controls.OfType<Label>().Select(l => l.Text)) + "\n";
+                d.Close();
+            });
+            return seen;
+        }
+
         public static void Click(object o, string button)
         {
             Get<Button>(o, button).PerformClick();
