@@ -135,8 +135,8 @@ namespace BRADEMEX
             if (saveFileDialog1.ShowDialog() == DialogResult.OK)
             {
                 ExcelFilePath = saveFileDialog1.FileName;
-                // Looks for the log file from recode_init in the temp directory; File.Copy throws
-                // if it is missing, and nothing here catches it.
+                // Looks for the log file from recode_init in the temp directory; if it is missing
+                // or cannot be copied, an error box says so and nothing more is copied.
                 string newFileName = "recode_" + (_recode_file_counter + 1).ToString("D3")+".csv";
                 string desFileName= Path.GetFileName(saveFileDialog1.FileName);
                 string markpath = Path.GetTempPath();
@@ -150,7 +150,15 @@ namespace BRADEMEX
                     // 如果指定的目录不存在，则创建它
                     Directory.CreateDirectory(destinationPath);
                 }
-                File.Copy(newFilePath, desFilePath, true);
+                try
+                {
+                    File.Copy(newFilePath, desFilePath, true);
+                }
+                catch (Exception ex)
+                {
+                    AckAction(get_local_string("Plot_Error_Log"), get_local_string("Plot_Error_Create_File") + "\r\n" + get_local_string("Plot_Description") + ":" + ex.ToString());
+                    return;
+                }
                 if (Directory.Exists(sourcePath))
                 {
                     // 获取指定目录中的所有文件

@@ -171,7 +171,15 @@ namespace BRADEMEX.Tests
         {
             using (var unit = new Unit())
             {
-                var f = Open(unit.Port);
+                // No plot set up yet, so no log: Save log shows an error box and saves nothing.
+                File.Delete(LogFile);
+                var f = Start(unit.Port);
+                string dir = Path.Combine(Path.GetTempPath(), "saved-log-" + Guid.NewGuid()), saved = Path.Combine(dir, "log.csv");
+                Assert.Contains("Can not create the file", Dialogs(() => Click(f, "maxtest"), saved));
+                Assert.False(File.Exists(saved));
+                f.Close();
+
+                f = Open(unit.Port);
                 try
                 {
                     Tab(f, 1);
@@ -196,7 +204,6 @@ namespace BRADEMEX.Tests
 
                     Tab(f, 0);
                     Get<Timer>(f, "timerDisplay").Stop();
-                    string dir = Path.Combine(Path.GetTempPath(), "saved-log-" + Guid.NewGuid()), saved = Path.Combine(dir, "log.csv");
                     int answered = 0;
                     WithDialog<Form>(() => Click(f, "maxtest"), d => answered += AnswerFile(d, saved) ? 1 : 0);
                     Assert.Equal(1, answered);
