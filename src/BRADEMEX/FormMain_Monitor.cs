@@ -459,7 +459,8 @@ namespace BRADEMEX
                 ENG3buttonSave_path.Enabled = false;
                 ENG3ExcelFilePath = opdg.FileName;
                 ENG3_FileName_Disp.Text = "FileName:" + Path.GetFileNameWithoutExtension(ENG3ExcelFilePath);
-                eng3_ReadTolerance(ENG3ExcelFilePath);
+                if (!eng3_ReadTolerance(ENG3ExcelFilePath))
+                    return;
                 ENG3buttonInputname.Enabled = true;
                 textBoxENG3_Inputname.Enabled = true;
                 numericUpDownENG3SlaveID.Enabled = true;
@@ -668,32 +669,49 @@ namespace BRADEMEX
             Ctrl_Profile.ctrl.ctrlStatus = get_local_string("Fat_MNF_Done") + get_local_string("Result_FAIL");
             updateStatusLabel();
         }
-        private void eng3_ReadTolerance(string filepath)
+        private bool eng3_ReadTolerance(string filepath)
         {
             NumericUpDown[] numericlist = new NumericUpDown[] { numericUpDownENG3TM_H, numericUpDownENG3RH_H, numericUpDownENG3CO2_H, numericUpDownENG3PM25_H };
             Microsoft.Office.Interop.Excel.Application excel = new Microsoft.Office.Interop.Excel.ApplicationClass();
-            Microsoft.Office.Interop.Excel.Workbook wbook = excel.Workbooks.Open(filepath);
-            Microsoft.Office.Interop.Excel.Worksheet wsheet = wbook.Worksheets[1] as Worksheet;
-            Microsoft.Office.Interop.Excel.Range range = wsheet.UsedRange;
+            Microsoft.Office.Interop.Excel.Workbook wbook = null;
+            Microsoft.Office.Interop.Excel.Worksheet wsheet = null;
+            try
+            {
+                wbook = excel.Workbooks.Open(filepath);
+                wsheet = wbook.Worksheets[1] as Worksheet;
+                Microsoft.Office.Interop.Excel.Range range = wsheet.UsedRange;
 
 
-            // Reads cell values through UsedRange, so these positions count from the start of the
-            // used area, not from A1. An empty cell makes Value2 null and ToString throws, and
-            // that is not caught here.
-            textBoxENG3_Inputname.Text = (range.Cells[ExcelPos[18].row, ExcelPos[18].col] as Microsoft.Office.Interop.Excel.Range).Value2.ToString();
-            // The four high tolerances are taken from ExcelPos entries 3 to 6 in the order TM, RH,
-            // CO2, PM2.5. decimal.Parse throws if a cell is not numeric, and NumericUpDown throws
-            // if the value is outside its range.
-            numericlist[0].Value = decimal.Parse((range.Cells[ExcelPos[3].row, ExcelPos[3].col] as Microsoft.Office.Interop.Excel.Range).Value2.ToString());
-            numericlist[1].Value = decimal.Parse((range.Cells[ExcelPos[4].row, ExcelPos[4].col] as Microsoft.Office.Interop.Excel.Range).Value2.ToString());
-            numericlist[2].Value = decimal.Parse((range.Cells[ExcelPos[5].row, ExcelPos[5].col] as Microsoft.Office.Interop.Excel.Range).Value2.ToString());
-            numericlist[3].Value = decimal.Parse((range.Cells[ExcelPos[6].row, ExcelPos[6].col] as Microsoft.Office.Interop.Excel.Range).Value2.ToString());
-
-            wbook.Close();
-            excel.Quit();
-            System.Runtime.InteropServices.Marshal.ReleaseComObject(wsheet);
-            System.Runtime.InteropServices.Marshal.ReleaseComObject(wbook);
-            System.Runtime.InteropServices.Marshal.ReleaseComObject(excel);
+                // Reads cell values through UsedRange, so these positions count from the start of
+                // the used area, not from A1. An empty name cell gives an empty name.
+                textBoxENG3_Inputname.Text = Convert.ToString((range.Cells[ExcelPos[18].row, ExcelPos[18].col] as Microsoft.Office.Interop.Excel.Range).Value2);
+                // The four high tolerances are taken from ExcelPos entries 3 to 6 in the order TM, RH,
+                // CO2, PM2.5. decimal.Parse throws if a cell is not numeric, and NumericUpDown throws
+                // if the value is outside its range; the catch reports it and the workbook is not taken.
+                numericlist[0].Value = decimal.Parse((range.Cells[ExcelPos[3].row, ExcelPos[3].col] as Microsoft.Office.Interop.Excel.Range).Value2.ToString());
+                numericlist[1].Value = decimal.Parse((range.Cells[ExcelPos[4].row, ExcelPos[4].col] as Microsoft.Office.Interop.Excel.Range).Value2.ToString());
+                numericlist[2].Value = decimal.Parse((range.Cells[ExcelPos[5].row, ExcelPos[5].col] as Microsoft.Office.Interop.Excel.Range).Value2.ToString());
+                numericlist[3].Value = decimal.Parse((range.Cells[ExcelPos[6].row, ExcelPos[6].col] as Microsoft.Office.Interop.Excel.Range).Value2.ToString());
+                return true;
+            }
+            catch (Exception ex)
+            {
+                // Another workbook can be chosen.
+                ENG3buttonSave_path.Enabled = true;
+                AckAction(get_local_string("Plot_Error_Log"), get_local_string("Plot_Error_Create_File") + "\r\n" + get_local_string("Plot_Description") + ":" + ex.ToString());
+                return false;
+            }
+            finally
+            {
+                if (wbook != null)
+                    wbook.Close();
+                excel.Quit();
+                if (wsheet != null)
+                    System.Runtime.InteropServices.Marshal.ReleaseComObject(wsheet);
+                if (wbook != null)
+                    System.Runtime.InteropServices.Marshal.ReleaseComObject(wbook);
+                System.Runtime.InteropServices.Marshal.ReleaseComObject(excel);
+            }
 
         }
 

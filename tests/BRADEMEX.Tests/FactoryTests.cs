@@ -233,11 +233,13 @@ namespace BRADEMEX.Tests
         {
             using (var unit = new Unit("station 2", "0 float 24.0", "2 float 50.0", "4 float 700", "6 float 3"))   // the reference meter
             {
-                string book = Path.Combine(Path.GetTempPath(), "eng3_" + Guid.NewGuid().ToString("N") + ".xlsx");
+                string book = Path.Combine(Path.GetTempPath(), "eng3_" + Guid.NewGuid().ToString("N") + ".xlsx"), bad = book + ".bad.xlsx";
                 using (var wb = new XLWorkbook())
                 {
                     var s = wb.AddWorksheet("Sheet1");
                     s.Cell("A1").Value = "Operator";
+                    s.Cell("B2").Value = "abc";
+                    wb.SaveAs(bad);
                     s.Cell("B1").Value = "Bob";
                     double[] tolerance = { 0.5, 1.5, 30, 2 };
                     for (int i = 0; i < 4; i++)
@@ -248,6 +250,10 @@ namespace BRADEMEX.Tests
                 try
                 {
                     Tab(f, 7);
+                    // No name and a tolerance that is no number: an empty name, an error box, and
+                    // Open Workbook can be used again.
+                    Record.Exception(() => Dialogs(() => Click(f, "ENG3buttonSave_path"), bad));
+                    Assert.Equal("|True", Get<TextBox>(f, "textBoxENG3_Inputname").Text + "|" + Get<Button>(f, "ENG3buttonSave_path").Enabled);
                     // Mono refuses ReleaseComObject on the Excel stand-in after the read (README), so
                     // the handler stops there; the test enables what its last lines would.
                     Record.Exception(() => Dialogs(() => Click(f, "ENG3buttonSave_path"), book));
@@ -282,7 +288,7 @@ namespace BRADEMEX.Tests
                     Assert.False(Get<Button>(f, "ENG3buttonMNF_Done").Enabled);
                     f.Close();
                 }
-                finally { File.Delete(book); }
+                finally { File.Delete(book); File.Delete(bad); }
             }
         }
 
