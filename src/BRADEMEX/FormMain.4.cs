@@ -81,9 +81,8 @@ namespace BRADEMEX
         DisplayArray DisplayArray;
 
         //  === UART Override (ENG3) Workbook ===
-        // Layout of the workbook (row, col; 1-based). Sheet 1 holds the operator name in B1 (A1
-        // must not be empty, because the name and the tolerances are read through UsedRange, which
-        // then starts at A1) and the tolerances TM, RH, CO2, PM2.5 in B2..E2. Each sheet lists the
+        // Layout of the workbook (row, col; 1-based). Sheet 1 holds the operator name in B1 and
+        // the tolerances TM, RH, CO2, PM2.5 in B2..E2. Each sheet lists the
         // serial numbers in column B from row 7; a unit's row is 6 + the serial's last two digits
         // (25 a sheet, Sheet1..Sheet4), with the reference and unit values of TM, RH, CO2, PM2.5
         // in columns C..J and the time in column K. Entries 0..2 and 17 are not used.

@@ -679,11 +679,11 @@ namespace BRADEMEX
             {
                 wbook = excel.Workbooks.Open(filepath);
                 wsheet = wbook.Worksheets[1] as Worksheet;
-                Microsoft.Office.Interop.Excel.Range range = wsheet.UsedRange;
+                Microsoft.Office.Interop.Excel.Range range = wsheet.Cells;
 
 
-                // Reads cell values through UsedRange, so these positions count from the start of
-                // the used area, not from A1. An empty name cell gives an empty name.
+                // Reads cell values counted from A1, as the writes do. An empty name cell gives an
+                // empty name.
                 textBoxENG3_Inputname.Text = Convert.ToString((range.Cells[ExcelPos[18].row, ExcelPos[18].col] as Microsoft.Office.Interop.Excel.Range).Value2);
                 // The four high tolerances are taken from ExcelPos entries 3 to 6 in the order TM, RH,
                 // CO2, PM2.5. decimal.Parse throws if a cell is not numeric, and NumericUpDown throws

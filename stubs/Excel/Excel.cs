@@ -51,7 +51,6 @@ namespace Microsoft.Office.Interop.Excel
     {
         internal IXLWorksheet ws;
         public Range Cells { get { return new Range(ws.Range(1, 1, XLHelper.MaxRowNumber, XLHelper.MaxColumnNumber)); } }
-        public Range UsedRange { get { return new Range(ws.RangeUsed(XLCellsUsedOptions.All)); } }
         public Range get_Range(object cell1, object cell2) { return new Range(ws.Range(cell1.ToString(), cell2.ToString())); }
     }
 
