@@ -353,6 +353,8 @@ namespace BRADEMEX
             DateTime CalibrationEndtime = DateTime.Now;
             Label[] textboxlist = new Label[] { ENG3_TM_Disp, ENG3_RH_Disp, ENG3_CO2_Disp, ENG3_PM25_Disp };
             Label[] Refertextboxlist = new Label[] { ENG3_ReferTM_Disp, ENG3_ReferRH_Disp, ENG3_ReferCO2_Disp, ENG3_ReferPM25_Disp };
+            Microsoft.Office.Interop.Excel.Application excel = null;
+            Workbook xBk = null;
             try
             {
                 if (Ctrl_Profile.ctrl.brademex_get_string(Modbus_Map_Unit_Op.UNIT_SERIAL_NO, 8, ref word))
@@ -379,8 +381,8 @@ namespace BRADEMEX
                         AckAction(get_local_string("ENG3ErrorOperatorSerial"), get_local_string("SerialError"));
                         return false;
                     }
-                    Microsoft.Office.Interop.Excel.Application excel = new Microsoft.Office.Interop.Excel.ApplicationClass();
-                    Workbook xBk = excel.Workbooks.Open(FilePath);
+                    excel = new Microsoft.Office.Interop.Excel.ApplicationClass();
+                    xBk = excel.Workbooks.Open(FilePath);
                     Worksheet xSt = xBk.Worksheets[ExcelSheetName[byte.Parse(ExcelNumber.ToString())]] as Worksheet;
                     // ExcelPos entries 7 to 16 are base positions; each unit's values go "row"
                     // rows below them in the same column.
@@ -396,7 +398,7 @@ namespace BRADEMEX
 
                     rng = xSt.Cells[ExcelPos[8].row + row, ExcelPos[8].col] as Range;
                     // Each value is parsed before being written, so a label holding non-numeric
-                    // text throws, the catch reports it, and the workbook is left unsaved.
+                    // text throws, the catch reports it, and the workbook is closed unsaved.
                     ValueRecode[0] = double.Parse(Refertextboxlist[0].Text);
                     rng.set_Value(Type.Missing, Refertextboxlist[0].Text);
 
@@ -447,6 +449,10 @@ namespace BRADEMEX
             }
             catch (Exception ex)
             {
+                if (xBk != null)
+                    xBk.Close(false);
+                if (excel != null)
+                    excel.Quit();
                 AckAction(get_local_string("Plot_Error_Log"), get_local_string("Plot_Error_Create_File") + "\r\n" + get_local_string("Plot_Description") + ":" + ex.ToString());
                 return false;
             }

@@ -34,7 +34,7 @@ namespace Microsoft.Office.Interop.Excel
         internal XLWorkbook wb;
         public Sheets Worksheets { get { return new Sheets { wb = wb }; } }
         public void Save() { wb.Save(); }
-        public void Close() { wb.Dispose(); }
+        public void Close(object saveChanges = null) { wb.Dispose(); }
     }
 
     public class Sheets
