@@ -563,54 +563,65 @@ namespace BRADEMEX
             object missing = System.Reflection.Missing.Value;
             
             Microsoft.Office.Interop.Excel.Application excel = new Microsoft.Office.Interop.Excel.ApplicationClass();
-            Workbook eng3_wBook = excel.Workbooks.Open(filepath);
-            Worksheet eng3_wSheet = eng3_wBook.Worksheets[SheetName] as Worksheet;
-            Range range = eng3_wSheet.get_Range(start, end);
-
-            Range result = null;
-            Range firstResult = null;
-            object toFind = scarchdata;
-            result = range.Find(toFind,
-                 missing,
-                 XlFindLookIn.xlFormulas,
-                 XlLookAt.xlPart,
-                 XlSearchOrder.xlByRows,
-                 XlSearchDirection.xlNext,
-                 false, missing, missing);
-
-
-            // FindNext wraps around the range, so the loop stops when it returns to the first
-            // match's address. flag is set on the first pass, so any match at all gives true.
-            while (result != null)
+            Workbook eng3_wBook = null;
+            Worksheet eng3_wSheet = null;
+            // Whatever fails here, the workbook is closed and Excel is ended.
+            try
             {
-                if (firstResult == null)
+                eng3_wBook = excel.Workbooks.Open(filepath);
+                eng3_wSheet = eng3_wBook.Worksheets[SheetName] as Worksheet;
+                Range range = eng3_wSheet.get_Range(start, end);
+
+                Range result = null;
+                Range firstResult = null;
+                object toFind = scarchdata;
+                result = range.Find(toFind,
+                     missing,
+                     XlFindLookIn.xlFormulas,
+                     XlLookAt.xlPart,
+                     XlSearchOrder.xlByRows,
+                     XlSearchDirection.xlNext,
+                     false, missing, missing);
+
+
+                // FindNext wraps around the range, so the loop stops when it returns to the first
+                // match's address. flag is set on the first pass, so any match at all gives true.
+                while (result != null)
                 {
-                    // 记录第一个找到的对象
-                    firstResult = result;
+                    if (firstResult == null)
+                    {
+                        // 记录第一个找到的对象
+                        firstResult = result;
+                    }
+                    else
+                    {
+                        // 通过判断是否是首次找到的对象来退出循环
+                        string address1 = result.get_Address(missing, missing,
+                             XlReferenceStyle.xlA1, missing, missing);
+
+                        string address2 = firstResult.get_Address(missing, missing,
+                             XlReferenceStyle.xlA1, missing, missing);
+
+                        if (address1 == address2)
+                            break;
+                    }
+
+
+                    result = range.FindNext(result);
+                    flag = true;
                 }
-                else
-                {
-                    // 通过判断是否是首次找到的对象来退出循环
-                    string address1 = result.get_Address(missing, missing,
-                         XlReferenceStyle.xlA1, missing, missing);
-
-                    string address2 = firstResult.get_Address(missing, missing,
-                         XlReferenceStyle.xlA1, missing, missing);
-
-                    if (address1 == address2)
-                        break;
-                }
-
-
-                result = range.FindNext(result);
-                flag = true;
             }
-
-            eng3_wBook.Close();
-            excel.Quit();
-            System.Runtime.InteropServices.Marshal.ReleaseComObject(eng3_wSheet);
-            System.Runtime.InteropServices.Marshal.ReleaseComObject(eng3_wBook);
-            System.Runtime.InteropServices.Marshal.ReleaseComObject(excel);
+            finally
+            {
+                if (eng3_wBook != null)
+                    eng3_wBook.Close();
+                excel.Quit();
+                if (eng3_wSheet != null)
+                    System.Runtime.InteropServices.Marshal.ReleaseComObject(eng3_wSheet);
+                if (eng3_wBook != null)
+                    System.Runtime.InteropServices.Marshal.ReleaseComObject(eng3_wBook);
+                System.Runtime.InteropServices.Marshal.ReleaseComObject(excel);
+            }
             if (flag==true)
             {
                 return true;
