@@ -334,8 +334,9 @@ namespace BRADEMEX
                 xBk.Close();
                 excel.Quit();
 
-                // COM objects are released in reverse order of creation: sheet, then workbook,
-                // then application. The Range is not released here.
+                // COM objects are released in reverse order of creation: range, sheet, then
+                // workbook, then application.
+                System.Runtime.InteropServices.Marshal.ReleaseComObject(rng);
                 System.Runtime.InteropServices.Marshal.ReleaseComObject(xSt);
                 System.Runtime.InteropServices.Marshal.ReleaseComObject(xBk);
                 System.Runtime.InteropServices.Marshal.ReleaseComObject(excel);
