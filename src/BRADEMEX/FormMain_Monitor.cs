@@ -97,12 +97,11 @@ namespace BRADEMEX
             // events that change nothing send no Modbus traffic.
             if (OutputCfg[0].phyQuantity != newValue)
             {
-                // The cached quantity is updated before the write, so if the write fails the cache
-                // and the unit disagree, and choosing the same item again sends nothing.
-                OutputCfg[0].phyQuantity = newValue;
+                // The cached quantity changes only when the unit took the write.
                 // 144 is the output 1 configuration address used here; output 2 uses 176.
                 if (Ctrl_Profile.ctrl.brademex_write_output_config(144, newValue))
                 {
+                    OutputCfg[0].phyQuantity = newValue;
                     labelQuantity1.Text = Ctrl_Profile.ctrl.physical_quantitys_unit[Ctrl_Profile.ctrl.quantity_mb_idx_to_sel(OutputCfg[0].phyQuantity)];
                     OutputDisplayFormat[0] = Ctrl_Profile.ctrl.physical_decimal_digit[Ctrl_Profile.ctrl.quantity_mb_idx_to_sel(OutputCfg[0].phyQuantity)];
                     timerDisplay_Enable();
@@ -115,9 +114,9 @@ namespace BRADEMEX
             short newValue = Ctrl_Profile.ctrl.quantity_sel_to_mb_idx(comboBoxQuantity2.SelectedIndex);
             if (OutputCfg[1].phyQuantity != newValue)
             {
-                OutputCfg[1].phyQuantity = newValue;
                 if (Ctrl_Profile.ctrl.brademex_write_output_config(176, newValue))
                 {
+                    OutputCfg[1].phyQuantity = newValue;
                     labelQuantity2.Text = Ctrl_Profile.ctrl.physical_quantitys_unit[Ctrl_Profile.ctrl.quantity_mb_idx_to_sel(OutputCfg[1].phyQuantity)];
                     OutputDisplayFormat[1] = Ctrl_Profile.ctrl.physical_decimal_digit[Ctrl_Profile.ctrl.quantity_mb_idx_to_sel(OutputCfg[1].phyQuantity)];
                     timerDisplay_Enable();
