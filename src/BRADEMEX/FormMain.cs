@@ -337,7 +337,7 @@ namespace BRADEMEX
                                     flag_setup = true;
                                 }
                             }
-                            else
+                            else if( _plot_channel_num == 2 )
                             {
                                 if( _plot_ch_name[ 0 ] != Ctrl_Profile.ctrl.physical_quantitys[ Ctrl_Profile.ctrl.quantity_mb_idx_to_sel( OutputCfg[ 0 ].phyQuantity ) ] )
                                 {

@@ -118,7 +118,7 @@ namespace BRADEMEX.Tests
                 try
                 {
                     Tab(f, 1);
-                    Tab(f, 0);
+                    Assert.Equal("", Acks(() => Tab(f, 0)));
                     Assert.Empty(AllSeries(f));
                 }
                 finally { f.Close(); }
