@@ -284,8 +284,8 @@ namespace BRADEMEX
                 // display log
                 if (!flag_output_error)
                 {
-                    // Any exception during the read or the plot setup is swallowed. The tab then
-                    // stays shown without a running plot.
+                    // An exception during the read or the plot setup is shown in an error box. The
+                    // tab then stays shown without a running plot.
                     try
                     {
                         bool flag_setup = false;
@@ -399,8 +399,9 @@ namespace BRADEMEX
                             }
                         }
                     }
-                    catch(Exception)
+                    catch(Exception ex)
                     {
+                        AckAction(get_local_string("MB_Error"), get_local_string("MB_Communication_Error_Stop_Polling") + "\r\n" + get_local_string("Plot_Description") + ":" + ex.ToString());
                     }
                 }
             }
