@@ -658,10 +658,16 @@ namespace BRADEMEX
                         if( ( Ctrl_Profile.ctrl.factoryChannelMask & 8 ) == 0 )
                         {
                             // This read overwrites elements 0 and 1 of ModbusRegCalib with the two
-                            // CO registers. Its result is not checked. The difference is divided
-                            // by 10, so 25 shows 2.5.
-                            Modbus_Poll.modbus.ReadUInt16(Ctrl_Profile.ctrl.unitTargetStationID, 246, 2, ref ModbusRegCalib);
-                            labelInfo_CO.Text = ModbusRegRange[6].ToString() + "~" + ModbusRegRange[7].ToString() + ", Calib Points: " + ((( ModbusRegCalib[0] - ModbusRegCalib[1] ) / 10.0F).ToString());
+                            // CO registers; a failed read leaves the line as it was. The
+                            // difference is divided by 10, so 25 shows 2.5.
+                            if (Modbus_Poll.modbus.ReadUInt16(Ctrl_Profile.ctrl.unitTargetStationID, 246, 2, ref ModbusRegCalib))
+                            {
+                                labelInfo_CO.Text = ModbusRegRange[6].ToString() + "~" + ModbusRegRange[7].ToString() + ", Calib Points: " + ((( ModbusRegCalib[0] - ModbusRegCalib[1] ) / 10.0F).ToString());
+                            }
+                            else
+                            {
+                                flag_output_error = false;
+                            }
                         }
                         else
                         {
