@@ -122,6 +122,7 @@ namespace BRADEMEX
     {
       UI05.AboutBox aboutBox = new UI05.AboutBox();
       aboutBox.ShowDialog();
+      aboutBox.Dispose();
       // The about box can switch factory mode on in the profile, so the check runs after the
       // dialog closes.
       if(!bFactoryMode && Ctrl_Profile.ctrl.factoryModeEnabled) {
@@ -161,6 +162,7 @@ namespace BRADEMEX
       Ctrl_Profile.ctrl.LoadDACPoints();
       UI05.Calib.SetDAC DACForm = new UI05.Calib.SetDAC();
       DACForm.ShowDialog();
+      DACForm.Dispose();
     }
   }
 }
