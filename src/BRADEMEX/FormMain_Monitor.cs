@@ -613,14 +613,7 @@ namespace BRADEMEX
             }
             finally
             {
-                if (eng3_wBook != null)
-                    eng3_wBook.Close();
-                excel.Quit();
-                if (eng3_wSheet != null)
-                    System.Runtime.InteropServices.Marshal.ReleaseComObject(eng3_wSheet);
-                if (eng3_wBook != null)
-                    System.Runtime.InteropServices.Marshal.ReleaseComObject(eng3_wBook);
-                System.Runtime.InteropServices.Marshal.ReleaseComObject(excel);
+                eng3_close_excel(excel, eng3_wBook, eng3_wSheet);
             }
             if (flag==true)
             {
@@ -631,6 +624,21 @@ namespace BRADEMEX
                 return false;
             }
 
+        }
+        /// <summary>
+        /// Closes the workbook (when it was opened) and ends Excel, then releases the sheet, the
+        /// workbook and the application in reverse order of creation.
+        /// </summary>
+        private void eng3_close_excel(Microsoft.Office.Interop.Excel.Application excel, Workbook wbook, Worksheet wsheet)
+        {
+            if (wbook != null)
+                wbook.Close();
+            excel.Quit();
+            if (wsheet != null)
+                System.Runtime.InteropServices.Marshal.ReleaseComObject(wsheet);
+            if (wbook != null)
+                System.Runtime.InteropServices.Marshal.ReleaseComObject(wbook);
+            System.Runtime.InteropServices.Marshal.ReleaseComObject(excel);
         }
         private void CloseProcess(string P_str_Process)
         {
@@ -720,14 +728,7 @@ namespace BRADEMEX
             }
             finally
             {
-                if (wbook != null)
-                    wbook.Close();
-                excel.Quit();
-                if (wsheet != null)
-                    System.Runtime.InteropServices.Marshal.ReleaseComObject(wsheet);
-                if (wbook != null)
-                    System.Runtime.InteropServices.Marshal.ReleaseComObject(wbook);
-                System.Runtime.InteropServices.Marshal.ReleaseComObject(excel);
+                eng3_close_excel(excel, wbook, wsheet);
             }
 
         }
