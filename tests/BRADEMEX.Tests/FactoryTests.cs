@@ -40,7 +40,7 @@ namespace BRADEMEX.Tests
         }
 
         [Fact]
-        public void Job10_AboutBoxSwitchesFactoryModeOn_ModbusFunctionAndTraceTabsPoll()
+        public void AboutBoxSwitchesFactoryModeOn_ModbusFunctionAndTraceTabsPoll()
         {
             using (var unit = new Unit())
             {
@@ -68,7 +68,7 @@ namespace BRADEMEX.Tests
         }
 
         [Fact]
-        public void Job11_FatTabShowsChannelsStatesAndDisplays_LeavingLeavesDacMode()
+        public void FatTabShowsChannelsStatesAndDisplays_LeavingLeavesDacMode()
         {
             using (var unit = new Unit("784 u16 0x0000"))   // °F
             {
@@ -117,7 +117,7 @@ namespace BRADEMEX.Tests
         }
 
         [Fact]
-        public void Job12_SetDacCalibPointsShowsAndWritesThePoints()
+        public void SetDacCalibPointsShowsAndWritesThePoints()
         {
             using (var unit = new Unit())
             {
@@ -164,7 +164,7 @@ namespace BRADEMEX.Tests
         }
 
         [Fact]
-        public void Job13_StatusTabEnablesCo2GroupsByMask()
+        public void StatusTabEnablesCo2GroupsByMask()
         {
             using (var unit = new Unit())
             {
@@ -189,7 +189,7 @@ namespace BRADEMEX.Tests
         }
 
         [Fact]
-        public void Job14_EvaluatedModeReadsOffsetsAndSwitchWritesTheUnit()
+        public void EvaluatedModeReadsOffsetsAndSwitchWritesTheUnit()
         {
             using (var unit = new Unit("40986 u16 0xCACA"))
             {
@@ -229,7 +229,7 @@ namespace BRADEMEX.Tests
         }
 
         [Fact]
-        public void Job15_UartOverrideWorkbookOperatorLiveValuesCo2AndMnfDone()
+        public void UartOverrideWorkbookOperatorLiveValuesCo2AndMnfDone()
         {
             using (var unit = new Unit("station 2", "0 float 24.0", "2 float 50.0", "4 float 700", "6 float 3"))   // the reference meter
             {

@@ -13,7 +13,7 @@ namespace BRADEMEX.Tests
         }
 
         [Fact]
-        public void Job9_InformationTabShowsTheUnit()
+        public void InformationTabShowsTheUnit()
         {
             using (var unit = new Unit())
             {

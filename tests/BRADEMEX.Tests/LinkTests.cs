@@ -12,7 +12,7 @@ namespace BRADEMEX.Tests
     public class LinkTests
     {
         [Fact]
-        public void Job2_ConfigDialogScansOpensAndCancelKeepsLink()
+        public void ConfigDialogScansOpensAndCancelKeepsLink()
         {
             using (var unit = new Unit("128 u16 3"))
             {
@@ -59,7 +59,7 @@ namespace BRADEMEX.Tests
         }
 
         [Fact]
-        public void Job3_OpenReadsUnitCloseAndSilentUnitGivesBox()
+        public void OpenReadsUnitCloseAndSilentUnitGivesBox()
         {
             // CO2 absent (channel bit 2), output mask 0x0002: °F (bit 0x20 clear), firmware 2.3.4.
             using (var unit = new Unit("96 str 2.3.4", "784 u16 0x0002", "786 u16 0x0004"))

@@ -16,7 +16,7 @@ namespace BRADEMEX.Tests
     public class ModbusTests
     {
         [Fact]
-        public void Job16_LostLinkWhilePollingStopsWithErrorBox()
+        public void LostLinkWhilePollingStopsWithErrorBox()
         {
             using (var unit = new Unit())
             {
@@ -42,7 +42,7 @@ namespace BRADEMEX.Tests
         }
 
         [Fact]
-        public void Job17_ExitStopsPollingLeavesDacClosesLinkAndLogSavesLabels()
+        public void ExitStopsPollingLeavesDacClosesLinkAndLogSavesLabels()
         {
             using (var unit = new Unit())
             {
@@ -72,7 +72,7 @@ namespace BRADEMEX.Tests
         }
 
         [Fact]
-        public void Job18_ReplyChecks()
+        public void ReplyChecks()
         {
             RawLink(seen =>
             {
@@ -115,7 +115,7 @@ namespace BRADEMEX.Tests
         }
 
         [Fact]
-        public void Job18_FloatWordOrder()
+        public void FloatWordOrder()
         {
             // 1.5f = 0x3FC00000
             RawLink(seen =>
@@ -145,7 +145,7 @@ namespace BRADEMEX.Tests
         }
 
         [Fact]
-        public void Job18_RetriesThenGivesUp()
+        public void RetriesThenGivesUp()
         {
             int maxTrial = (int)typeof(modbus).GetField("maxTrial", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
             RawLink(seen =>

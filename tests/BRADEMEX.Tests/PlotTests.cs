@@ -29,7 +29,7 @@ namespace BRADEMEX.Tests
         }
 
         [Fact]
-        public void Job4_PlotTabShowsOutputsLiveReadsWritesAndSetsLimits()
+        public void PlotTabShowsOutputsLiveReadsWritesAndSetsLimits()
         {
             using (var unit = new Unit())
             {
@@ -126,7 +126,7 @@ namespace BRADEMEX.Tests
         }
 
         [Fact]
-        public void Job5_PlotMenuSetsLogIntervalLocksTabAndFreezesAxis()
+        public void PlotMenuSetsLogIntervalLocksTabAndFreezesAxis()
         {
             using (var unit = new Unit())
             {
@@ -167,7 +167,7 @@ namespace BRADEMEX.Tests
         }
 
         [Fact]
-        public void Job6_PlotLogAveragesEachIntervalSavesAndClosesAtExit()
+        public void PlotLogAveragesEachIntervalSavesAndClosesAtExit()
         {
             using (var unit = new Unit())
             {

@@ -35,7 +35,7 @@ namespace BRADEMEX.Tests
         }
 
         [Fact]
-        public void Job7_LogTabShowsUnitsHidesAbsentChannelsAndKeepsLabelPlaces()
+        public void LogTabShowsUnitsHidesAbsentChannelsAndKeepsLabelPlaces()
         {
             using (var unit = new Unit())
             {
@@ -81,7 +81,7 @@ namespace BRADEMEX.Tests
         }
 
         [Fact]
-        public void Job8_SettingTabReadsAppliesAndTogglesCO2Correction()
+        public void SettingTabReadsAppliesAndTogglesCO2Correction()
         {
             using (var unit = new Unit("1363 u16 120", "131 float 1000.5", "130 u16 2"))
             {

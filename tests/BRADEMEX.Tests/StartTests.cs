@@ -10,7 +10,7 @@ namespace BRADEMEX.Tests
     public class StartTests
     {
         [Fact]
-        public void Job1_StartShowsTabsAndRestoresSavedSettings()
+        public void StartShowsTabsAndRestoresSavedSettings()
         {
             using (var unit = new Unit())
             {
