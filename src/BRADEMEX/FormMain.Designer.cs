@@ -6,9 +6,9 @@ namespace BRADEMEX
     partial class FormMain
     {
         private MenuStrip menuStripMain;
-        private ToolStripMenuItem fileToolStripMenuItem, configToolStripMenuItem, openToolStripMenuItem, toolStripMenuItem2, exitToolStripMenuItem,
+        private ToolStripMenuItem fileToolStripMenuItem, configToolStripMenuItem, openToolStripMenuItem, backgroundImageToolStripMenuItem, exitToolStripMenuItem,
             LogIntervalToolStripMenuItem_1, LogIntervalToolStripMenuItem_10, LogIntervalToolStripMenuItem_30, LogIntervalToolStripMenuItem_60,
-            LogIntervalToolStripMenuItem_600, LockTabStripMenuItem, FreezePlotStripMenuItem, aaboutToolStripMenuItem;
+            LogIntervalToolStripMenuItem_600, LockTabStripMenuItem, FreezePlotStripMenuItem, aboutToolStripMenuItem;
         private ToolStripStatusLabel toolStripStatusLabelCtrl, toolStripStatusLabelMb;
         private System.Windows.Forms.Timer timerDisplay;
         private TabControl tabControlMain;
@@ -94,9 +94,9 @@ namespace BRADEMEX
             // === Menus and status bar ===
             configToolStripMenuItem = new ToolStripMenuItem("Config", null, configToolStripMenuItem_Click);
             openToolStripMenuItem = new ToolStripMenuItem("Open", null, openToolStripMenuItem_Click);
-            toolStripMenuItem2 = new ToolStripMenuItem("Background Image", null, toolStripMenuItem2_Click);
+            backgroundImageToolStripMenuItem = new ToolStripMenuItem("Background Image", null, backgroundImageToolStripMenuItem_Click);
             exitToolStripMenuItem = new ToolStripMenuItem("Exit", null, exitToolStripMenuItem_Click);
-            fileToolStripMenuItem = new ToolStripMenuItem("File", null, configToolStripMenuItem, openToolStripMenuItem, toolStripMenuItem2, exitToolStripMenuItem);
+            fileToolStripMenuItem = new ToolStripMenuItem("File", null, configToolStripMenuItem, openToolStripMenuItem, backgroundImageToolStripMenuItem, exitToolStripMenuItem);
             LogIntervalToolStripMenuItem_1 = new ToolStripMenuItem("1 s", null, LogIntervalToolStripMenuItem_1_Click) { Checked = true };
             LogIntervalToolStripMenuItem_10 = new ToolStripMenuItem("10 s", null, LogIntervalToolStripMenuItem_10_Click);
             LogIntervalToolStripMenuItem_30 = new ToolStripMenuItem("30 s", null, LogIntervalToolStripMenuItem_30_Click);
@@ -106,14 +106,14 @@ namespace BRADEMEX
             LockTabStripMenuItem.CheckStateChanged += LockTabStripMenuItem_CheckStateChanged;
             FreezePlotStripMenuItem = new ToolStripMenuItem("Freeze Plot") { CheckOnClick = true };
             FreezePlotStripMenuItem.CheckStateChanged += FreezePlotStripMenuItem_CheckStateChanged;
-            aaboutToolStripMenuItem = new ToolStripMenuItem("About", null, aaboutToolStripMenuItem_Click);
+            aboutToolStripMenuItem = new ToolStripMenuItem("About", null, aboutToolStripMenuItem_Click);
             menuStripMain = new MenuStrip();
             menuStripMain.Items.Add(fileToolStripMenuItem);
             menuStripMain.Items.Add(new ToolStripMenuItem("Plot", null,
                 new ToolStripMenuItem("Log Interval", null, LogIntervalToolStripMenuItem_1, LogIntervalToolStripMenuItem_10,
                     LogIntervalToolStripMenuItem_30, LogIntervalToolStripMenuItem_60, LogIntervalToolStripMenuItem_600),
                 LockTabStripMenuItem, FreezePlotStripMenuItem));
-            menuStripMain.Items.Add(new ToolStripMenuItem("Help", null, aaboutToolStripMenuItem));
+            menuStripMain.Items.Add(new ToolStripMenuItem("Help", null, aboutToolStripMenuItem));
             toolStripStatusLabelCtrl = new ToolStripStatusLabel();
             toolStripStatusLabelMb = new ToolStripStatusLabel();
             StatusStrip statusStrip = new StatusStrip();

@@ -72,7 +72,7 @@ namespace BRADEMEX
 			Ctrl_Profile.ctrl.ctrlStatus = "Open Port";
 			updateStatusLabel();
 		}
-    private void toolStripMenuItem2_Click(object sender, EventArgs e)
+    private void backgroundImageToolStripMenuItem_Click(object sender, EventArgs e)
     {
       // Lets the user choose a background image for the display array; a load failure is reported
       // and nothing else changes.
@@ -118,7 +118,7 @@ namespace BRADEMEX
       // Add the new menu item to the file menu.
       fileToolStripMenuItem.DropDownItems.Add(dynamicMenuItem);
     }
-    private void aaboutToolStripMenuItem_Click(object sender, EventArgs e)
+    private void aboutToolStripMenuItem_Click(object sender, EventArgs e)
     {
       UI05.AboutBox aboutBox = new UI05.AboutBox();
       aboutBox.ShowDialog();

@@ -15,7 +15,7 @@ namespace BRADEMEX.Tests
     {
         static void About(FormMain f, bool factory)
         {
-            WithDialog<UI05.AboutBox>(() => Get<ToolStripMenuItem>(f, "aaboutToolStripMenuItem").PerformClick(), d =>
+            WithDialog<UI05.AboutBox>(() => Get<ToolStripMenuItem>(f, "aboutToolStripMenuItem").PerformClick(), d =>
             {
                 ((CheckBox)d.Controls.Find("checkBoxFactoryMode", false)[0]).Checked = factory;
                 ((Button)d.Controls.Find("buttonOK", false)[0]).PerformClick();

@@ -72,7 +72,7 @@ namespace BRADEMEX.Tests
 
                     string bad = Path.Combine(Path.GetTempPath(), "bad-image-" + Guid.NewGuid() + ".png");
                     File.WriteAllText(bad, "not an image");
-                    string acks = Acks(() => Assert.Equal(1, Answer(() => Get<ToolStripMenuItem>(f, "toolStripMenuItem2").PerformClick(), d => AnswerFile(d, bad))));
+                    string acks = Acks(() => Assert.Equal(1, Answer(() => Get<ToolStripMenuItem>(f, "backgroundImageToolStripMenuItem").PerformClick(), d => AnswerFile(d, bad))));
                     File.Delete(bad);
                     Assert.Contains("Open Image File \"" + bad + "\" Failed", acks);
                 }
