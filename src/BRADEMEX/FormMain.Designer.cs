@@ -17,7 +17,7 @@ namespace BRADEMEX
         private GroupBox groupBoxOut1, groupBoxOut2;
         private Label labelValue1, labelValue2, labelQuantity1, labelQuantity2;
         private ComboBox comboBoxQuantity1, comboBoxQuantity2, comboBoxAnalogRange1, comboBoxAnalogRange2;
-        private Button buttonOutputRead1, buttonOutputRead2, maxtest;
+        private Button buttonOutputRead1, buttonOutputRead2, buttonSaveLog;
         private RadioButton radioButtonVolt1, radioButtonVolt2, radioButtonCurr1, radioButtonCurr2;
         private CheckBox checkBoxAlarmEnable1, checkBoxAlarmEnable2;
         private NumericUpDown numericUpDownAnalogUpper1, numericUpDownAnalogLower1, numericUpDownSwitchUpper1, numericUpDownSwitchLower1,
@@ -32,7 +32,7 @@ namespace BRADEMEX
         // Information
         private Label labelInfo_ModelName, labelInfo_FwVer, labelInfo_SerialNo, labelInfo_FwChkSum, labelInfo_OUT1Label, labelInfo_OUT2Label,
             labelInfo_485, labelInfo_CO2ModuleLabel, labelInfo_CO2Module, labelInfo_RHCalDate, labelInfo_SensorICLabel, labelInfo_SensorIC,
-            label34, labelInfo_TM, labelInfo_RH, labelInfo_CO2, labelInfo_CO;
+            labelInfo_TMLabel, labelInfo_TM, labelInfo_RH, labelInfo_CO2, labelInfo_CO;
         private Button buttonInfo_Write, buttonInfo_Open;
         // FAT
         private DPM[] DPMs;
@@ -175,7 +175,7 @@ namespace BRADEMEX
             numericUpDownSwitchUpper2.Enabled = numericUpDownSwitchLower2.Enabled = numericUpDownLevelUpper2.Enabled = numericUpDownLevelLower2.Enabled = false;
             plot_chart = Add(p, new System.Windows.Forms.DataVisualization.Charting.Chart(), 8, 256, 880, null, 250);
             plot_chart.ChartAreas.Add(new System.Windows.Forms.DataVisualization.Charting.ChartArea());
-            maxtest = Add(p, new Button(), 8, 512, 100, "Save log");
+            buttonSaveLog = Add(p, new Button(), 8, 512, 100, "Save log");
 
             // === Setting ===
             p = tabPageSetting;
@@ -203,7 +203,7 @@ namespace BRADEMEX
             labelInfo_RHCalDate = Row(p, 10, 210, "Calibration Date", new Label(), 500);
             labelInfo_SensorICLabel = Add(p, new Label(), 10, 238, 140, "Sensor IC");
             labelInfo_SensorIC = Add(p, new Label(), 160, 238, 500, "");
-            label34 = Add(p, new Label(), 10, 263, 140, "Temperature (°C)");
+            labelInfo_TMLabel = Add(p, new Label(), 10, 263, 140, "Temperature (°C)");
             labelInfo_TM = Add(p, new Label(), 160, 263, 500, "");
             labelInfo_RH = Row(p, 10, 285, "Humidity", new Label(), 500);
             labelInfo_CO2 = Row(p, 10, 310, "CO2", new Label(), 500);
@@ -313,7 +313,7 @@ namespace BRADEMEX
             radioButtonCurr2.CheckedChanged += radioButtonCurr2_CheckedChanged;
             checkBoxAlarmEnable1.CheckedChanged += checkBoxAlarmEnable1_CheckedChanged;
             checkBoxAlarmEnable2.CheckedChanged += checkBoxAlarmEnable2_CheckedChanged;
-            maxtest.Click += maxtest_Click;
+            buttonSaveLog.Click += buttonSaveLog_Click;
             buttonSettingRead.Click += buttonSettingRead_Click;
             buttonSettingApply.Click += buttonSettingApply_Click;
             buttonSettingCO2_ADC.Click += buttonSettingCO2_ADC_Click;

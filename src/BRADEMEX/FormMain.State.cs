@@ -326,7 +326,7 @@ namespace BRADEMEX
         private void plot_ctrl_Visible(bool visible)
         {
             plot_chart.Visible = visible;
-            maxtest.Visible = visible;
+            buttonSaveLog.Visible = visible;
         }
 
         private void plot_log_close2()

@@ -611,7 +611,7 @@ namespace BRADEMEX
                         {
                             if (Ctrl_Profile.ctrl.unitTemperatureC2F == true)
                             {
-                                label34.Text = "Temperature (°F)";
+                                labelInfo_TMLabel.Text = "Temperature (°F)";
                                 // In °F the offset is diff × 9 / 500, which is diff / 100 × 9 / 5.
                                 // No +32 is added, because this is a difference. For example, a
                                 // diff of 50 gives 0.90.
@@ -619,7 +619,7 @@ namespace BRADEMEX
                             }
                             else
                             {
-                                label34.Text = "Temperature (°C)";
+                                labelInfo_TMLabel.Text = "Temperature (°C)";
                                 // In °C the offset is the register difference / 100. For example,
                                 // a diff of 50 gives 0.50.
                                 labelInfo_TM.Text = ModbusRegRange[0].ToString() + "~" + ModbusRegRange[1].ToString() + ", Calib Offset: " + (((ModbusRegCalib[3] - ModbusRegCalib[4]) / 100.0F).ToString("F2"));

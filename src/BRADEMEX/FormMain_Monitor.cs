@@ -123,7 +123,7 @@ namespace BRADEMEX
                 }
             }
         }
-        private void maxtest_Click(object sender, EventArgs e)
+        private void buttonSaveLog_Click(object sender, EventArgs e)
         {
             SaveFileDialog saveFileDialog1 = new SaveFileDialog();
             saveFileDialog1.InitialDirectory = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData);

@@ -9,7 +9,7 @@ namespace BRADEMEX.Tests
     {
         static string Texts(FormMain f, params string[] labels)
         {
-            return string.Join("|", labels.Select(l => Get<Control>(f, l.StartsWith("label") ? l : "labelInfo_" + l).Text));
+            return string.Join("|", labels.Select(l => Get<Control>(f, "labelInfo_" + l).Text));
         }
 
         [Fact]
@@ -22,7 +22,7 @@ namespace BRADEMEX.Tests
                 Assert.Equal("SENSOR-01|1.0.0|SN0000000012|BEEF|OUT1 (VOLT)|OUT2 (VOLT)|Enabled|SenseAir (ABC ON)|2024-03-15|SHT21",
                     Texts(f, "ModelName", "FwVer", "SerialNo", "FwChkSum", "OUT1Label", "OUT2Label", "485", "CO2Module", "RHCalDate", "SensorIC"));
                 Assert.Equal("Temperature (°C)|-40~125, Calib Offset: 0.50|0~100, Calib Offset: 0.50|0~5000, Calib Offset: 20 (3)|0~1000, Calib Points: 2.5",
-                    Texts(f, "label34", "TM", "RH", "CO2", "CO"));
+                    Texts(f, "TMLabel", "TM", "RH", "CO2", "CO"));
                 Assert.True(Get<Button>(f, "buttonInfo_Write").Enabled);
                 f.Close();
             }
@@ -38,7 +38,7 @@ namespace BRADEMEX.Tests
                 var f = Open(unit.Port);
                 Tab(f, 3);
                 Assert.Equal("OUT1 (CURR)|OUT2 (OFF)|Disabled|Temperature (°F)|-40~125, Calib Offset: 0.90|Disabled|ORISYS-TECH (ADC OFF)|HTU21D",
-                    Texts(f, "OUT1Label", "OUT2Label", "485", "label34", "TM", "RH", "CO2Module", "SensorIC"));
+                    Texts(f, "OUT1Label", "OUT2Label", "485", "TMLabel", "TM", "RH", "CO2Module", "SensorIC"));
                 Assert.True(Get<Button>(f, "buttonInfo_Write").Enabled);
 
                 unit.Set("786 u16 0x011B", "953 u16 0x0D01");

@@ -175,7 +175,7 @@ namespace BRADEMEX.Tests
                 File.Delete(LogFile);
                 var f = Start(unit.Port);
                 string dir = Path.Combine(Path.GetTempPath(), "saved-log-" + Guid.NewGuid()), saved = Path.Combine(dir, "log.csv");
-                Assert.Contains("Can not create the file", Dialogs(() => Click(f, "maxtest"), saved));
+                Assert.Contains("Can not create the file", Dialogs(() => Click(f, "buttonSaveLog"), saved));
                 Assert.False(File.Exists(saved));
                 f.Close();
 
@@ -205,7 +205,7 @@ namespace BRADEMEX.Tests
                     Tab(f, 0);
                     Get<Timer>(f, "timerDisplay").Stop();
                     int answered = 0;
-                    WithDialog<Form>(() => Click(f, "maxtest"), d => answered += AnswerFile(d, saved) ? 1 : 0);
+                    WithDialog<Form>(() => Click(f, "buttonSaveLog"), d => answered += AnswerFile(d, saved) ? 1 : 0);
                     Assert.Equal(1, answered);
                     Assert.Equal(log, File.ReadAllText(saved, Encoding.Unicode));
                     Assert.Equal(log, File.ReadAllText(Path.Combine(dir, "recode_001.csv"), Encoding.Unicode));
