@@ -145,9 +145,9 @@ namespace BRADEMEX
     private void FreezePlotStripMenuItem_CheckStateChanged(object sender, EventArgs e)
     {
       if (FreezePlotStripMenuItem.CheckState == CheckState.Checked) {
-        plot_lock_axix_x = true;
+        plot_lock_axis_x = true;
       } else {
-        plot_lock_axix_x = false;
+        plot_lock_axis_x = false;
       }
     }
     /* Factory Mode Menu */

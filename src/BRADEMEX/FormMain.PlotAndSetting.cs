@@ -374,7 +374,7 @@ namespace BRADEMEX
         timerDisplay_Enable();
     }
 
-    private bool outout_MeasureRangeOutSide(short value, int idx)
+    private bool output_MeasureRangeOutSide(short value, int idx)
     {
       short upper = Ctrl_Profile.ctrl.quantity_upper[idx];
       short lower = Ctrl_Profile.ctrl.quantity_lower[idx];
@@ -649,7 +649,7 @@ namespace BRADEMEX
         buttonSettingCO2_ADC.SetStateTrust();
       }
       else {
-        buttonSettingCO2_ADC.SetStateUnknow();
+        buttonSettingCO2_ADC.SetStateUnknown();
       }
     }
   }

@@ -69,7 +69,7 @@ namespace BRADEMEX
         StreamWriter _recode_logger_sw;
         bool plot_start = false;
         bool plot_lock_tab = false;
-        bool plot_lock_axix_x = false;
+        bool plot_lock_axis_x = false;
         // x of the next point, its step, and how many points the chart keeps.
         double _plot_x = 0;
         double _plot_x_step = 1;
@@ -314,7 +314,7 @@ namespace BRADEMEX
                     plot_chart.Series[ch].Points.RemoveAt(0);
             }
             // Freeze Plot keeps the x axis where it is; otherwise it follows the newest point.
-            if (!plot_lock_axix_x && _plot_x > plot_chart.ChartAreas[0].AxisX.Maximum)
+            if (!plot_lock_axis_x && _plot_x > plot_chart.ChartAreas[0].AxisX.Maximum)
             {
                 plot_chart.ChartAreas[0].AxisX.Maximum = _plot_x;
                 plot_chart.ChartAreas[0].AxisX.Minimum = _plot_x - PLOT_WINDOW * _plot_x_step;
@@ -385,7 +385,7 @@ namespace BRADEMEX
             }
             else
             {
-                buttonENG2_CustomSW.SetStateUnknow();
+                buttonENG2_CustomSW.SetStateUnknown();
             }
             buttonENG2_CustomSW.ReDraw();
         }

@@ -427,7 +427,7 @@ namespace BRADEMEX
                     }
                     else
                     {
-                        buttonSettingCO2_ADC.SetStateUnknow();
+                        buttonSettingCO2_ADC.SetStateUnknown();
                     }
                 }
                 else
@@ -740,7 +740,7 @@ namespace BRADEMEX
                         }
                         else
                         {
-                            buttonFat_FrontEndFilter.SetStateUnknow();
+                            buttonFat_FrontEndFilter.SetStateUnknown();
                         }
                     }
                     buttonFat_FrontEndFilter.ReDraw();
@@ -755,14 +755,14 @@ namespace BRADEMEX
                         }
                         else
                         {
-                            buttonFatCO2_ADC.SetStateUnknow();
+                            buttonFatCO2_ADC.SetStateUnknown();
                         }
                     }
                     else
                     {
                         // When CO2 is absent, the ADC button is shown as unknown instead of
                         // inactive.
-                        buttonFatCO2_ADC.SetStateUnknow();
+                        buttonFatCO2_ADC.SetStateUnknown();
                     }
                     buttonFatCO2_ADC.ReDraw();
                 }

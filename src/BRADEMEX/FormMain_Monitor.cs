@@ -24,7 +24,7 @@ namespace BRADEMEX
                 ushort value = buttonENG2_CustomSW.ActiveState ? (ushort)0xCACA : (ushort)0xFFFF;
                 if (!Modbus_Poll.modbus.WriteSingleUInt16(Ctrl_Profile.ctrl.unitTargetStationID, 40986, value))
                 {
-                    buttonENG2_CustomSW.SetStateUnknow();
+                    buttonENG2_CustomSW.SetStateUnknown();
                 }
                 else
                 {
@@ -376,7 +376,7 @@ namespace BRADEMEX
                     }
                     // The serial must already be listed on its target sheet before any cell is
                     // written; otherwise nothing is changed and false is returned.
-                    if(eng3_scarch_data(FilePath, ExcelSheetName[byte.Parse(ExcelNumber.ToString())], word)==false)
+                    if(eng3_search_data(FilePath, ExcelSheetName[byte.Parse(ExcelNumber.ToString())], word)==false)
                     {
                         AckAction(get_local_string("ENG3ErrorOperatorSerial"), get_local_string("SerialError"));
                         return false;
@@ -474,7 +474,7 @@ namespace BRADEMEX
         }
         private void ENG3buttonStart_Click(object sender, EventArgs e)
         {
-            int ExcelNumner = 0;
+            int ExcelNumber = 0;
             // Clears any hidden Excel instance left running so the workbook can be opened again
             // for writing.
             CloseProcess("EXCEL");
@@ -491,10 +491,10 @@ namespace BRADEMEX
                     if (row > 25)
                     {
                         row -= 25;
-                        ExcelNumner = ExcelNumner + 1;
+                        ExcelNumber = ExcelNumber + 1;
                     }
                 }
-                if (eng3_scarch_data(ENG3ExcelFilePath, ExcelSheetName[byte.Parse(ExcelNumner.ToString())], SerialNo) == false)
+                if (eng3_search_data(ENG3ExcelFilePath, ExcelSheetName[byte.Parse(ExcelNumber.ToString())], SerialNo) == false)
                 {
                     ENG3_ErrorMessage_Disp.Text += "Write Fail\n";
                 }
@@ -555,7 +555,7 @@ namespace BRADEMEX
             ENG3_NGFAIL.Text = "";
             ENG3_ErrorMessage_Disp.Text = "";
         }
-        private bool eng3_scarch_data(string filepath, string SheetName, string scarchdata)
+        private bool eng3_search_data(string filepath, string SheetName, string searchdata)
         {
             bool flag = false;
             object start = "B7";
@@ -574,7 +574,7 @@ namespace BRADEMEX
 
                 Range result = null;
                 Range firstResult = null;
-                object toFind = scarchdata;
+                object toFind = searchdata;
                 result = range.Find(toFind,
                      missing,
                      XlFindLookIn.xlFormulas,

@@ -25,7 +25,7 @@ namespace BRADEMEX
             _trusted = true;
         }
 
-        public void SetStateUnknow()
+        public void SetStateUnknown()
         {
             _trusted = false;
         }

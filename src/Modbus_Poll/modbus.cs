@@ -1115,7 +1115,7 @@ namespace Modbus_Poll
         /// These backups are shared by StorePortSetting and TryOpen. Each call overwrites what the
         /// other saved.
         /// </summary>
-        static int Bakup_BaudRate;
+        static int Backup_BaudRate;
         static Parity Backup_Parity;
         static StopBits Backup_StopBits;
         static int Backup_ReadTimeout;
@@ -1126,7 +1126,7 @@ namespace Modbus_Poll
         {
             if (sp.IsOpen)
             {
-                Bakup_BaudRate = sp.BaudRate;
+                Backup_BaudRate = sp.BaudRate;
                 Backup_Parity = sp.Parity;
                 Backup_StopBits = sp.StopBits;
                 Backup_ReadTimeout = sp.ReadTimeout;
@@ -1139,7 +1139,7 @@ namespace Modbus_Poll
         {
             if (sp.IsOpen)
             {
-                sp.BaudRate = Bakup_BaudRate;
+                sp.BaudRate = Backup_BaudRate;
                 sp.Parity = Backup_Parity;
                 sp.StopBits = Backup_StopBits;
                 sp.ReadTimeout = Backup_ReadTimeout;
@@ -1213,7 +1213,7 @@ namespace Modbus_Poll
         }
 
         static bool Backup_Valid = false;
-        static string Bakup_PortName;
+        static string Backup_PortName;
         /// <summary>
         /// Sets TryOpenNow before doing anything else. If a port is already open, all of its
         /// settings are saved so TryClose can put them back. Otherwise Backup_Valid is cleared, so
@@ -1225,8 +1225,8 @@ namespace Modbus_Poll
             if (sp.IsOpen)
             {
                 Backup_Valid = true;
-                Bakup_PortName = sp.PortName;
-                Bakup_BaudRate = sp.BaudRate;
+                Backup_PortName = sp.PortName;
+                Backup_BaudRate = sp.BaudRate;
                 Backup_Parity = sp.Parity;
                 Backup_StopBits = sp.StopBits;
                 Backup_ReadTimeout = sp.ReadTimeout;
@@ -1344,13 +1344,13 @@ namespace Modbus_Poll
                 if (Backup_Valid)
                 {
                     bool reopen = false;
-                    if (sp.PortName != Bakup_PortName)
+                    if (sp.PortName != Backup_PortName)
                     {
                         sp.Close();
-                        sp.PortName = Bakup_PortName;
+                        sp.PortName = Backup_PortName;
                         reopen = true;
                     }
-                    sp.BaudRate = Bakup_BaudRate;
+                    sp.BaudRate = Backup_BaudRate;
                     sp.Parity = Backup_Parity;
                     sp.StopBits = Backup_StopBits;
                     sp.ReadTimeout = Backup_ReadTimeout;
@@ -1367,7 +1367,7 @@ namespace Modbus_Poll
                         }
                         catch (Exception err)
                         {
-                            modbusStatus = "Error opening " + Bakup_PortName + ": " + err.Message;
+                            modbusStatus = "Error opening " + Backup_PortName + ": " + err.Message;
                             SerialPortHw.Release(1);
                             return false;
                         }
