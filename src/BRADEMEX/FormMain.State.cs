@@ -64,9 +64,9 @@ namespace BRADEMEX
         double[] _plot_logger_buffer = new double[0];
         float[] _plot_logger_last_data = new float[0];
         int _plot_logger_data_counter = 0;
-        int _recode_interval = 0;
-        int _recode_file_counter = 0;
-        StreamWriter _recode_logger_sw;
+        int _record_interval = 0;
+        int _record_file_counter = 0;
+        StreamWriter _record_logger_sw;
         bool plot_start = false;
         bool plot_lock_tab = false;
         bool plot_lock_axis_x = false;
@@ -97,7 +97,7 @@ namespace BRADEMEX
         };
         string[] ExcelSheetName = { "Sheet1", "Sheet2", "Sheet3", "Sheet4" };
         // Reference and unit value of TM, RH, CO2 and PM2.5, in that order.
-        double[] ValueRecode = new double[8];
+        double[] ValueRecord = new double[8];
         string SerialNo = "";
         string ENG3ExcelFilePath = "";
         string ExcelFilePath = "";
@@ -293,10 +293,10 @@ namespace BRADEMEX
 
             _plot_logger_buffer = new double[_plot_channel_num];
             _plot_logger_last_data = new float[_plot_channel_num];
-            _recode_interval = 0;
+            _record_interval = 0;
             _plot_logger_data_counter = 0;
             plot_log_close2();
-            recode_init();
+            record_init();
             _plot_init = true;
         }
 
@@ -320,7 +320,7 @@ namespace BRADEMEX
                 plot_chart.ChartAreas[0].AxisX.Minimum = _plot_x - PLOT_WINDOW * _plot_x_step;
             }
             _plot_x += _plot_x_step;
-            recode_start(values);
+            record_add(values);
         }
 
         private void plot_ctrl_Visible(bool visible)
@@ -331,8 +331,8 @@ namespace BRADEMEX
 
         private void plot_log_close2()
         {
-            if (_recode_logger_sw != null)
-                _recode_logger_sw.Close();
+            if (_record_logger_sw != null)
+                _record_logger_sw.Close();
         }
 
         //  === Factory ===
@@ -401,7 +401,7 @@ namespace BRADEMEX
                 // CO2 is not checked while it is switched off ("Use CO2" shows it is off).
                 if (i == 2 && ENG3buttonCO2_ONOFF.Text == "Use CO2")
                     continue;
-                if (Math.Abs(ValueRecode[2 * i + 1] - ValueRecode[2 * i]) > (double)tolerances[i].Value)
+                if (Math.Abs(ValueRecord[2 * i + 1] - ValueRecord[2 * i]) > (double)tolerances[i].Value)
                 {
                     units[i].ForeColor = Color.Red;
                     ENG3_ErrorMessage_Disp.Text += names[i] + " out of tolerance\n";

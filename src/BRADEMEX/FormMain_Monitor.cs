@@ -134,9 +134,9 @@ namespace BRADEMEX
             if (saveFileDialog1.ShowDialog() == DialogResult.OK)
             {
                 ExcelFilePath = saveFileDialog1.FileName;
-                // Looks for the log file from recode_init in the temp directory; if it is missing
+                // Looks for the log file from record_init in the temp directory; if it is missing
                 // or cannot be copied, an error box says so and nothing more is copied.
-                string newFileName = "recode_" + (_recode_file_counter + 1).ToString("D3")+".csv";
+                string newFileName = "recode_" + (_record_file_counter + 1).ToString("D3")+".csv";
                 string desFileName= Path.GetFileName(saveFileDialog1.FileName);
                 string markpath = Path.GetTempPath();
                 string sourcePath = markpath;
@@ -179,26 +179,26 @@ namespace BRADEMEX
 
         }
 
-        private void recode_init()
+        private void record_init()
         {
             
-            _recode_file_counter = 0;
+            _record_file_counter = 0;
             string MarkPath = Path.GetTempPath();
             string reFileName = "recode_";
-            string reFilePath= MarkPath+ reFileName + (_recode_file_counter + 1).ToString("D3") + ".csv" ;
+            string reFilePath= MarkPath+ reFileName + (_record_file_counter + 1).ToString("D3") + ".csv" ;
             try
             {
                 // Encoding.Unicode writes UTF-16 with a byte-order mark, and columns are separated
                 // by tabs even though the file has a .csv extension.
-                _recode_logger_sw = new StreamWriter(reFilePath, false, Encoding.Unicode, 512);
-                _recode_logger_sw.AutoFlush = false;
-                _recode_logger_sw.Write(get_local_string("Plot_Time"));
+                _record_logger_sw = new StreamWriter(reFilePath, false, Encoding.Unicode, 512);
+                _record_logger_sw.AutoFlush = false;
+                _record_logger_sw.Write(get_local_string("Plot_Time"));
                 for (int ch = 0; ch < _plot_channel_num; ch++)
                 {
-                    _recode_logger_sw.Write('\t');
-                    _recode_logger_sw.Write(plot_chart.Series[ch].Name);
+                    _record_logger_sw.Write('\t');
+                    _record_logger_sw.Write(plot_chart.Series[ch].Name);
                 }
-                _recode_logger_sw.Flush();
+                _record_logger_sw.Flush();
                 // Resets the per-channel totals so the first averaged row starts from zero.
                 for (int ch = 0; ch < _plot_channel_num; ch++)
                 {
@@ -212,7 +212,7 @@ namespace BRADEMEX
             }
         }
 
-        private void recode_start(float[] datas)
+        private void record_add(float[] datas)
         {
             DateTime timeStamp = DateTime.Now;
             for (int ch = 0; ch < _plot_channel_num; ch++)
@@ -230,34 +230,34 @@ namespace BRADEMEX
                     _plot_logger_last_data[ch] = datas[ch];
                 }
             }
-            _recode_interval += 1;
+            _record_interval += 1;
             // Writes one line every _plot_logger_interval samples containing the average of the
             // gathered samples. For example, an interval of 5 with samples of 10, 10, 12, 12 and
             // 11 writes 11.
-            if (_recode_interval >= _plot_logger_interval)
+            if (_record_interval >= _plot_logger_interval)
             {
-                _recode_logger_sw.WriteLine();
+                _record_logger_sw.WriteLine();
                 string data_time = string.Format("{0:yyyy/MM/dd HH:mm:ss}", timeStamp);
-                _recode_logger_sw.Write(data_time);
+                _record_logger_sw.Write(data_time);
                 for (int ch = 0; ch < _plot_channel_num; ch++)
                 {
-                    _recode_logger_sw.Write('\t');
+                    _record_logger_sw.Write('\t');
                     // The cast to float makes this a floating-point division even when the buffer
                     // is an integer type.
                     double tmp = _plot_logger_buffer[ch] / (float)_plot_logger_interval;
                     if (double.IsNaN(tmp))
                     {
-                        _recode_logger_sw.Write("NaN");
+                        _record_logger_sw.Write("NaN");
                     }
                     else
                     {
-                        _recode_logger_sw.Write(tmp);
+                        _record_logger_sw.Write(tmp);
                     }
                     _plot_logger_buffer[ch] = 0;
                 }
-                _recode_interval = 0;
+                _record_interval = 0;
                 _plot_logger_data_counter += 1;
-                _recode_logger_sw.Flush();
+                _record_logger_sw.Flush();
             }
         }
 
@@ -399,35 +399,35 @@ namespace BRADEMEX
                     rng = xSt.Cells[ExcelPos[8].row + row, ExcelPos[8].col] as Range;
                     // Each value is parsed before being written, so a label holding non-numeric
                     // text throws, the catch reports it, and the workbook is closed unsaved.
-                    ValueRecode[0] = double.Parse(Refertextboxlist[0].Text);
+                    ValueRecord[0] = double.Parse(Refertextboxlist[0].Text);
                     rng.set_Value(Type.Missing, Refertextboxlist[0].Text);
 
                     rng = xSt.Cells[ExcelPos[9].row + row, ExcelPos[9].col] as Range;
-                    ValueRecode[1] = double.Parse(textboxlist[0].Text);
+                    ValueRecord[1] = double.Parse(textboxlist[0].Text);
                     rng.set_Value(Type.Missing, textboxlist[0].Text);
 
                     rng = xSt.Cells[ExcelPos[10].row + row, ExcelPos[10].col] as Range;
-                    ValueRecode[2] = double.Parse(Refertextboxlist[1].Text);
+                    ValueRecord[2] = double.Parse(Refertextboxlist[1].Text);
                     rng.set_Value(Type.Missing, Refertextboxlist[1].Text);
 
                     rng = xSt.Cells[ExcelPos[11].row + row, ExcelPos[11].col] as Range;
-                    ValueRecode[3] = double.Parse(textboxlist[1].Text);
+                    ValueRecord[3] = double.Parse(textboxlist[1].Text);
                     rng.set_Value(Type.Missing, textboxlist[1].Text);
 
                     rng = xSt.Cells[ExcelPos[12].row + row, ExcelPos[12].col] as Range;
-                    ValueRecode[4] = double.Parse(Refertextboxlist[2].Text);
+                    ValueRecord[4] = double.Parse(Refertextboxlist[2].Text);
                     rng.set_Value(Type.Missing, Refertextboxlist[2].Text);
 
                     rng = xSt.Cells[ExcelPos[13].row + row, ExcelPos[13].col] as Range;
-                    ValueRecode[5] = double.Parse(textboxlist[2].Text);
+                    ValueRecord[5] = double.Parse(textboxlist[2].Text);
                     rng.set_Value(Type.Missing, textboxlist[2].Text);
 
                     rng = xSt.Cells[ExcelPos[14].row + row, ExcelPos[14].col] as Range;
-                    ValueRecode[6] = double.Parse(Refertextboxlist[3].Text);
+                    ValueRecord[6] = double.Parse(Refertextboxlist[3].Text);
                     rng.set_Value(Type.Missing, Refertextboxlist[3].Text);
 
                     rng = xSt.Cells[ExcelPos[15].row + row, ExcelPos[15].col] as Range;
-                    ValueRecode[7] = double.Parse(textboxlist[3].Text);
+                    ValueRecord[7] = double.Parse(textboxlist[3].Text);
                     rng.set_Value(Type.Missing, textboxlist[3].Text);
 
                     excel.DisplayAlerts = false;

@@ -305,7 +305,7 @@ namespace BRADEMEX.Tests
                 Get<NumericUpDown>(f, "numericUpDownENG3" + q + "_H").Value = 1;
             Func<double[], string> check = v =>
             {
-                v.CopyTo(Get<double[]>(f, "ValueRecode"), 0);
+                v.CopyTo(Get<double[]>(f, "ValueRecord"), 0);
                 Call(f, "eng3_factory_init");
                 Call(f, "eng3_Checkvalue");
                 return message.Text + Get<Label>(f, "ENG3_TM_Disp").ForeColor.Name + " " + Get<Label>(f, "ENG3_CO2_Disp").ForeColor.Name;

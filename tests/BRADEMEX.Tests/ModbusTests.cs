@@ -60,7 +60,7 @@ namespace BRADEMEX.Tests
                 Assert.False(timer.Enabled);
                 Assert.False(ctrl.factoryCalibDacEnabled);
                 Assert.False(modbus.IsOpen());
-                Assert.Null(Get<StreamWriter>(f, "_recode_logger_sw").BaseStream);
+                Assert.Null(Get<StreamWriter>(f, "_record_logger_sw").BaseStream);
                 Assert.Contains("label2=33,44,120,25", File.ReadAllLines(Ini));
 
                 ushort[] cmd = new ushort[2];
