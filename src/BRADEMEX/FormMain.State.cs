@@ -295,7 +295,7 @@ namespace BRADEMEX
             _plot_logger_last_data = new float[_plot_channel_num];
             _record_interval = 0;
             _plot_logger_data_counter = 0;
-            plot_log_close2();
+            plot_log_close();
             record_init();
             _plot_init = true;
         }
@@ -329,7 +329,7 @@ namespace BRADEMEX
             buttonSaveLog.Visible = visible;
         }
 
-        private void plot_log_close2()
+        private void plot_log_close()
         {
             if (_record_logger_sw != null)
                 _record_logger_sw.Close();

@@ -42,7 +42,7 @@ namespace BRADEMEX
 
             // The plot log is closed only if a plot was ever set up.
             if (_plot_init)
-                plot_log_close2();
+                plot_log_close();
 
             // Saves each display label's position and size so the layout is restored next time.
             for (int i = 0; i < _LabelDisp.Length; i++)

@@ -346,7 +346,7 @@ namespace BRADEMEX
                 AckAction(get_local_string("Plot_Error_Log"), get_local_string("Plot_Error_Create_File") + "\r\n" + get_local_string("Plot_Description") + ":" + ex.ToString());
             }
         }
-        private bool ENG3_WriteExcelDate(string FilePath)
+        private bool ENG3_WriteExcelData(string FilePath)
         {
             int ExcelNumber = 0;
             string word = "";
@@ -479,10 +479,10 @@ namespace BRADEMEX
             // for writing.
             CloseProcess("EXCEL");
             ENG3buttonStart.Enabled = false;
-            if (ENG3_WriteExcelDate(ENG3ExcelFilePath) == true)
+            if (ENG3_WriteExcelData(ENG3ExcelFilePath) == true)
             {
                 eng3_Checkvalue();
-                // Repeats the sheet and row mapping from ENG3_WriteExcelDate and must stay
+                // Repeats the sheet and row mapping from ENG3_WriteExcelData and must stay
                 // identical to it, or the check below searches a different sheet from the one that
                 // was written.
                 byte row = byte.Parse(SerialNo.Substring(SerialNo.Length - 2, 2));
