@@ -573,10 +573,10 @@ namespace BRADEMEX
       Baud = (ushort)comboBoxDeviceBaudRate.SelectedIndex;
       Frame = (ushort)comboBoxDeviceFrameType.SelectedIndex;
       /* If the target station is the same as unit id, check that OverWrite Feature Enable */
-      ushort chipID = 0;
-      // A chip ID of 0 makes the user confirm an ID change, and in that case the local target ID
-      // is left as it was.
-      if(Modbus_Poll.modbus.ReadSingleUInt16(Ctrl_Profile.ctrl.unitTargetStationID, (ushort)790, ref chipID) && (chipID == 0))
+      ushort mnfDone = 0;
+      // A unit not yet marked done (0) makes the user confirm an ID change, and in that case the
+      // local target ID is left as it was.
+      if(Modbus_Poll.modbus.ReadSingleUInt16(Ctrl_Profile.ctrl.unitTargetStationID, (ushort)790, ref mnfDone) && (mnfDone == 0))
       {
         if(Ctrl_Profile.ctrl.unitTargetStationID != ID) {
           /* Pop Box */
@@ -604,7 +604,7 @@ namespace BRADEMEX
             timerDisplay.Stop();
             Modbus_Poll.modbus.Close();
             Ctrl_Profile.ctrl.portOpen = Modbus_Poll.modbus.IsOpen();
-            if(chipID != 0) {
+            if(mnfDone != 0) {
               Ctrl_Profile.ctrl.unitTargetStationID = (byte)ID;
             }
             Ctrl_Profile.ctrl.unitTargetStationID_Last = Ctrl_Profile.ctrl.unitTargetStationID;
@@ -618,7 +618,7 @@ namespace BRADEMEX
             openToolStripMenuItem_Click(null, null);
           }
           else if(Ctrl_Profile.ctrl.unitTargetStationID != ID
-            && chipID != 0) {
+            && mnfDone != 0) {
             timerDisplay.Stop();
             Ctrl_Profile.ctrl.unitTargetStationID_Last = Ctrl_Profile.ctrl.unitTargetStationID = (byte)ID;
             timerDisplay_Enable();

@@ -447,7 +447,7 @@ namespace BRADEMEX
             {
                 Ctrl_Profile.ctrl.ctrlStatus = "Read THG Information";
 
-                bool flag_output_error = false;
+                bool flag_read_ok = false;
                 if (Ctrl_Profile.ctrl.portOpen)
                 {
                     bool flag_error = false;
@@ -463,10 +463,10 @@ namespace BRADEMEX
                     ushort crc_calc = 0;
                     flag_error |= ( !Modbus_Poll.modbus.ReadSingleUInt16(Ctrl_Profile.ctrl.unitTargetStationID, 112, ref crc_calc) );
                     labelInfo_FwChkSum.Text = string.Format("{0:X4}", crc_calc);
-                    // flag_output_error is true only when the basic information reads all
+                    // flag_read_ok is true only when the basic information reads all
                     // succeeded. Any later failed read clears it. At the end it enables or
                     // disables the Write and Open buttons.
-                    flag_output_error = !flag_error;
+                    flag_read_ok = !flag_error;
 
                     // The extended fields are read only when the factory unlock succeeds.
                     // Otherwise they keep their previous text.
@@ -475,7 +475,7 @@ namespace BRADEMEX
                         ushort ochip_type = 0;
                         if( !Modbus_Poll.modbus.ReadSingleUInt16(Ctrl_Profile.ctrl.unitTargetStationID, 768, ref ochip_type) )
                         {
-                            flag_output_error = false;
+                            flag_read_ok = false;
                         }
 
                         // The call is followed by a direct read into factoryOutputMask, so the
@@ -483,7 +483,7 @@ namespace BRADEMEX
                         Ctrl_Profile.ctrl.brademex_factory_get_output_mask();
                         if( !Modbus_Poll.modbus.ReadSingleUInt16(Ctrl_Profile.ctrl.unitTargetStationID, 784, ref Ctrl_Profile.ctrl.factoryOutputMask) )
                         {
-                            flag_output_error = false;
+                            flag_read_ok = false;
                             labelInfo_485.Text = "N/A";
                         }
                         else
@@ -518,12 +518,12 @@ namespace BRADEMEX
                             }
                         }
 
-                        ushort[] chipTypes = new ushort[2];
-                        if (Modbus_Poll.modbus.ReadUInt16(Ctrl_Profile.ctrl.unitTargetStationID, 786, 2, ref chipTypes) == true)
+                        ushort[] channelMask = new ushort[2];
+                        if (Modbus_Poll.modbus.ReadUInt16(Ctrl_Profile.ctrl.unitTargetStationID, 786, 2, ref channelMask) == true)
                         {
                             // Two 16-bit registers are combined, low word first. For example,
                             // {0x0044, 0x0001} gives 0x00010044.
-                            Ctrl_Profile.ctrl.factoryChannelMask = (UInt32)chipTypes[1] << 16 | chipTypes[0];
+                            Ctrl_Profile.ctrl.factoryChannelMask = (UInt32)channelMask[1] << 16 | channelMask[0];
                             if ((Ctrl_Profile.ctrl.factoryChannelMask & 0x00000004) == 0)
                             {
                                 if ((Ctrl_Profile.ctrl.factoryChannelMask & 0x00000040) == 0)
@@ -546,7 +546,7 @@ namespace BRADEMEX
                         }
                         else
                         {
-                            flag_output_error = false;
+                            flag_read_ok = false;
                         }
 
                         // Evaluated Mode
@@ -566,7 +566,7 @@ namespace BRADEMEX
                             }
                             catch
                             {
-                                flag_output_error = false;
+                                flag_read_ok = false;
                             }
                             labelInfo_RHCalDate.Text = msg;
                             // The sensor IC is read only when at least one of the temperature (bit
@@ -591,7 +591,7 @@ namespace BRADEMEX
                                 }
                                 else
                                 {
-                                    flag_output_error = false;
+                                    flag_read_ok = false;
                                 }
                             }
                             else
@@ -666,7 +666,7 @@ namespace BRADEMEX
                             }
                             else
                             {
-                                flag_output_error = false;
+                                flag_read_ok = false;
                             }
                         }
                         else
@@ -676,13 +676,13 @@ namespace BRADEMEX
                     }
                     else
                     {
-                        flag_output_error = false;
+                        flag_read_ok = false;
                     }
                 }
                 // The Write and Open buttons are enabled only when every read on this tab
                 // succeeded.
-                this.buttonInfo_Write.Enabled = flag_output_error;
-                this.buttonInfo_Open.Enabled = flag_output_error;
+                this.buttonInfo_Write.Enabled = flag_read_ok;
+                this.buttonInfo_Open.Enabled = flag_read_ok;
                 InitTimerDisplay();
             }
             // === FAT ===
@@ -879,14 +879,14 @@ namespace BRADEMEX
             if (Ctrl_Profile.ctrl.portOpen)
             {
                 Ctrl_Profile.ctrl.brademex_factory_get_output_mask();
-                bool flag_active = false;
+                bool flag_output_error = false;
 
                 if (Ctrl_Profile.ctrl.unitEnableOutput1)
                 {
                     groupBoxOut1.Enabled = true;
                     if( !(this.output1_read_config()) )
                     {
-                        flag_active = true;
+                        flag_output_error = true;
                     }
                 }
                 else
@@ -899,16 +899,16 @@ namespace BRADEMEX
                     groupBoxOut2.Enabled = true;
                     if( !(this.output2_read_config()) )
                     {
-                        flag_active = true;
+                        flag_output_error = true;
                     }
                 }
                 else
                 {
                     groupBoxOut2.Enabled = false;
                 }
-                // flag_active is set when an enabled output's configuration read fails. The timer
+                // flag_output_error is set when an enabled output's configuration read fails. The timer
                 // is enabled only when none failed.
-                if( !flag_active )
+                if( !flag_output_error )
                 {
                     timerDisplay_Enable();
                 }

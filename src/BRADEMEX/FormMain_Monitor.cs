@@ -351,8 +351,8 @@ namespace BRADEMEX
             int ExcelNumber = 0;
             string word = "";
             DateTime CalibrationEndtime = DateTime.Now;
-            Label[] textboxlist = new Label[] { ENG3_TM_Disp, ENG3_RH_Disp, ENG3_CO2_Disp, ENG3_PM25_Disp };
-            Label[] Refertextboxlist = new Label[] { ENG3_ReferTM_Disp, ENG3_ReferRH_Disp, ENG3_ReferCO2_Disp, ENG3_ReferPM25_Disp };
+            Label[] labellist = new Label[] { ENG3_TM_Disp, ENG3_RH_Disp, ENG3_CO2_Disp, ENG3_PM25_Disp };
+            Label[] Referlabellist = new Label[] { ENG3_ReferTM_Disp, ENG3_ReferRH_Disp, ENG3_ReferCO2_Disp, ENG3_ReferPM25_Disp };
             Microsoft.Office.Interop.Excel.Application excel = null;
             Workbook xBk = null;
             try
@@ -399,36 +399,36 @@ namespace BRADEMEX
                     rng = xSt.Cells[ExcelPos[8].row + row, ExcelPos[8].col] as Range;
                     // Each value is parsed before being written, so a label holding non-numeric
                     // text throws, the catch reports it, and the workbook is closed unsaved.
-                    ValueRecord[0] = double.Parse(Refertextboxlist[0].Text);
-                    rng.set_Value(Type.Missing, Refertextboxlist[0].Text);
+                    ValueRecord[0] = double.Parse(Referlabellist[0].Text);
+                    rng.set_Value(Type.Missing, Referlabellist[0].Text);
 
                     rng = xSt.Cells[ExcelPos[9].row + row, ExcelPos[9].col] as Range;
-                    ValueRecord[1] = double.Parse(textboxlist[0].Text);
-                    rng.set_Value(Type.Missing, textboxlist[0].Text);
+                    ValueRecord[1] = double.Parse(labellist[0].Text);
+                    rng.set_Value(Type.Missing, labellist[0].Text);
 
                     rng = xSt.Cells[ExcelPos[10].row + row, ExcelPos[10].col] as Range;
-                    ValueRecord[2] = double.Parse(Refertextboxlist[1].Text);
-                    rng.set_Value(Type.Missing, Refertextboxlist[1].Text);
+                    ValueRecord[2] = double.Parse(Referlabellist[1].Text);
+                    rng.set_Value(Type.Missing, Referlabellist[1].Text);
 
                     rng = xSt.Cells[ExcelPos[11].row + row, ExcelPos[11].col] as Range;
-                    ValueRecord[3] = double.Parse(textboxlist[1].Text);
-                    rng.set_Value(Type.Missing, textboxlist[1].Text);
+                    ValueRecord[3] = double.Parse(labellist[1].Text);
+                    rng.set_Value(Type.Missing, labellist[1].Text);
 
                     rng = xSt.Cells[ExcelPos[12].row + row, ExcelPos[12].col] as Range;
-                    ValueRecord[4] = double.Parse(Refertextboxlist[2].Text);
-                    rng.set_Value(Type.Missing, Refertextboxlist[2].Text);
+                    ValueRecord[4] = double.Parse(Referlabellist[2].Text);
+                    rng.set_Value(Type.Missing, Referlabellist[2].Text);
 
                     rng = xSt.Cells[ExcelPos[13].row + row, ExcelPos[13].col] as Range;
-                    ValueRecord[5] = double.Parse(textboxlist[2].Text);
-                    rng.set_Value(Type.Missing, textboxlist[2].Text);
+                    ValueRecord[5] = double.Parse(labellist[2].Text);
+                    rng.set_Value(Type.Missing, labellist[2].Text);
 
                     rng = xSt.Cells[ExcelPos[14].row + row, ExcelPos[14].col] as Range;
-                    ValueRecord[6] = double.Parse(Refertextboxlist[3].Text);
-                    rng.set_Value(Type.Missing, Refertextboxlist[3].Text);
+                    ValueRecord[6] = double.Parse(Referlabellist[3].Text);
+                    rng.set_Value(Type.Missing, Referlabellist[3].Text);
 
                     rng = xSt.Cells[ExcelPos[15].row + row, ExcelPos[15].col] as Range;
-                    ValueRecord[7] = double.Parse(textboxlist[3].Text);
-                    rng.set_Value(Type.Missing, textboxlist[3].Text);
+                    ValueRecord[7] = double.Parse(labellist[3].Text);
+                    rng.set_Value(Type.Missing, labellist[3].Text);
 
                     excel.DisplayAlerts = false;
                     xBk.Save();
@@ -543,13 +543,13 @@ namespace BRADEMEX
         }
         private void eng3_factory_init()
         {
-            Label[] textboxlist1 = new Label[] { ENG3_TM_Disp, ENG3_RH_Disp, ENG3_CO2_Disp, ENG3_PM25_Disp };
-            Label[] textboxlist2 = new Label[] { ENG3_ReferTM_Disp, ENG3_ReferRH_Disp, ENG3_ReferCO2_Disp, ENG3_ReferPM25_Disp };
+            Label[] labellist1 = new Label[] { ENG3_TM_Disp, ENG3_RH_Disp, ENG3_CO2_Disp, ENG3_PM25_Disp };
+            Label[] labellist2 = new Label[] { ENG3_ReferTM_Disp, ENG3_ReferRH_Disp, ENG3_ReferCO2_Disp, ENG3_ReferPM25_Disp };
             for (byte i = 0; i < 4; i++)
             {
-                textboxlist1[i].Text = "0";
-                textboxlist1[i].ForeColor = Color.Black;
-                textboxlist2[i].Text = "0";
+                labellist1[i].Text = "0";
+                labellist1[i].ForeColor = Color.Black;
+                labellist2[i].Text = "0";
             }
 
             ENG3_NGFAIL.Text = "";
@@ -640,15 +640,15 @@ namespace BRADEMEX
                 System.Runtime.InteropServices.Marshal.ReleaseComObject(wbook);
             System.Runtime.InteropServices.Marshal.ReleaseComObject(excel);
         }
-        private void CloseProcess(string P_str_Process)
+        private void CloseProcess(string processName)
         {
-            Process[] Processes = Process.GetProcessesByName(P_str_Process);
-            foreach (Process T in Processes)
-            { if (T.MainWindowHandle == IntPtr.Zero) T.Kill(); }
+            Process[] Processes = Process.GetProcessesByName(processName);
+            foreach (Process process in Processes)
+            { if (process.MainWindowHandle == IntPtr.Zero) process.Kill(); }
         }
         private void ENG3buttonMNF_Done_Click(object sender, EventArgs e)
         {
-            Label[] textboxlist1 = new Label[] { ENG3_TM_Disp, ENG3_RH_Disp, ENG3_CO2_Disp, ENG3_PM25_Disp };
+            Label[] labellist1 = new Label[] { ENG3_TM_Disp, ENG3_RH_Disp, ENG3_CO2_Disp, ENG3_PM25_Disp };
             // Sends factory command 0x0301 with 0x0E5F, reads the station address from register
             // 128, then writes 1 to register 790. Any failure falls through to the FAIL status.
             if (Ctrl_Profile.ctrl.brademex_factory_command(0x0301, 0x0E5F))
@@ -684,7 +684,7 @@ namespace BRADEMEX
                         ENG3_ErrorMessage_Disp.Text = "";
                         for (byte i = 0; i < 4; i++)
                         {
-                            textboxlist1[i].ForeColor = Color.Black;
+                            labellist1[i].ForeColor = Color.Black;
                         }
                         return;
                     }
