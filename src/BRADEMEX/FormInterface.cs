@@ -9,8 +9,8 @@ namespace BRADEMEX
 {
     /// <summary>
     /// The link dialog of File > Config. OK closes an open link, stores the settings in ctrl and
-    /// opens the link with them; Cancel (or closing the window) sets ctrl.GeneralFlag and changes
-    /// nothing. Scan probes the typed port for a unit and fills in what it finds.
+    /// opens the link with them; Cancel (or closing the window) sets ctrl.configCancelled and
+    /// changes nothing. Scan probes the typed port for a unit and fills in what it finds.
     /// </summary>
     public class FormInterface : Form
     {
@@ -59,7 +59,7 @@ namespace BRADEMEX
             FormClosed += (s, e) =>
             {
                 if (DialogResult != DialogResult.OK)
-                    ctrl.GeneralFlag = true;
+                    ctrl.configCancelled = true;
             };
         }
 
@@ -81,7 +81,7 @@ namespace BRADEMEX
                 modbus.CheckStationID = ctrl.port485;
             }
             ctrl.portOpen = modbus.IsOpen();
-            ((ToolStripMenuItem)ctrl.objectTemp).Text = ((FormMain)ctrl.objectFormMain).get_local_string(ctrl.portOpen ? "MB_Close" : "MB_Open");
+            ((ToolStripMenuItem)ctrl.objectOpenMenuItem).Text = ((FormMain)ctrl.objectFormMain).get_local_string(ctrl.portOpen ? "MB_Close" : "MB_Open");
             DialogResult = DialogResult.OK;
         }
 

@@ -924,13 +924,13 @@ namespace BRADEMEX
                 bModbusEchoTest_Enable = false;
                 ModbusEchoTest(false);
             }
-            Ctrl_Profile.ctrl.objectTemp = openToolStripMenuItem;
+            Ctrl_Profile.ctrl.objectOpenMenuItem = openToolStripMenuItem;
             FormInterface MySetInterface = new FormInterface();
-            Ctrl_Profile.ctrl.GeneralFlag = false;
+            Ctrl_Profile.ctrl.configCancelled = false;
             MySetInterface.ShowDialog(this);
-            // When GeneralFlag is true after the dialog closes, the rest of this handler is
+            // When configCancelled is true after the dialog closes, the rest of this handler is
             // skipped.
-            if (Ctrl_Profile.ctrl.GeneralFlag == true)
+            if (Ctrl_Profile.ctrl.configCancelled == true)
                 return;
             if (Modbus_Poll.modbus.IsOpen() == true)
             {

@@ -45,8 +45,8 @@ namespace Ctrl_Profile
 
         // UI hand-over
         public static string ctrlStatus = "";
-        public static bool GeneralFlag;
-        public static object objectFormMain, objectTemp;
+        public static bool configCancelled;
+        public static object objectFormMain, objectOpenMenuItem;
 
         // The six measured quantities; the index is the Modbus quantity index (float index at register 0).
         private static readonly string[] tableName = { "Temperature", "Humidity", "CO2", "VOC", "CO", "HCHO" };
