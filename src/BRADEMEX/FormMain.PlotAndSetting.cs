@@ -59,8 +59,7 @@ namespace BRADEMEX
           float[] plot_values = new float[plot_need_channel];
           // Reads six floats starting at register 0, and each output's quantity is used as an
           // index into them. If this read fails, neither the plot nor the timer is started.
-          float[] display_values = new float[6];
-          float[] values = display_values;
+          float[] values = new float[6];
           if(Modbus_Poll.modbus.ReadFloat(Ctrl_Profile.ctrl.unitTargetStationID, 0, (ushort)values.Length, ref values)) {
             if(Ctrl_Profile.ctrl.unitEnableOutput1) {
               plot_quantity_name[i] = Ctrl_Profile.ctrl.physical_quantitys[Ctrl_Profile.ctrl.quantity_mb_idx_to_sel(OutputCfg[0].phyQuantity)];
@@ -99,10 +98,8 @@ namespace BRADEMEX
     private void timerDisplay_Tick(object sender, EventArgs e)
     {
       if(!Modbus_Poll.modbus.TryOpenNow && !bModbusEchoTest_Enable) {
-        float[] display_values = new float[6];
-        float[] values = display_values;
-        float[] fvalues = new float[4];
-        float[] eng3_values = fvalues;
+        float[] values = new float[6];
+        float[] eng3_values = new float[4];
         /* Read ENG_3 Voltage */
         if (tabControlMain.SelectedIndex == 7 && ENG3_Ready) {
           /* Read ENG3 Values */
@@ -123,8 +120,7 @@ namespace BRADEMEX
           }
           else if(tabControlMain.SelectedIndex == 4) {
             if(checkBoxRawADC.Checked) {
-              ushort[] raw_values = new ushort[5];
-              ushort[] rd_values = raw_values;
+              ushort[] rd_values = new ushort[5];
               if(Modbus_Poll.modbus.ReadUInt16(Ctrl_Profile.ctrl.unitTargetStationID, 800, (ushort)rd_values.Length, ref rd_values)) {
                 // The mask is shifted by one because raw slot 0 goes to DPMs[0], whereas
                 // display_matrix puts value i in DPMs[i + 1].
@@ -199,7 +195,6 @@ namespace BRADEMEX
       {
         if((mask & bit) == 0){
           if(!Single.IsNaN(values[i])) {
-            string format = DisplayFormat[i];
             DPMs[i].Value = values[i].ToString("F0");
           } else {
             DPMs[i].Value = "N/A";
@@ -219,7 +214,6 @@ namespace BRADEMEX
       {
         if((mask & bit) == 0){
           if(!Single.IsNaN(values[i])) {
-            string format = DisplayFormat[i];
             DPMs[i].Value = (values[i] - _values0[i]).ToString("F0");
             _values0[i] = values[i];
           } else {

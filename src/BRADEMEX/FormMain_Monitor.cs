@@ -138,10 +138,8 @@ namespace BRADEMEX
                 // or cannot be copied, an error box says so and nothing more is copied.
                 string newFileName = "recode_" + (_record_file_counter + 1).ToString("D3")+".csv";
                 string desFileName= Path.GetFileName(saveFileDialog1.FileName);
-                string markpath = Path.GetTempPath();
-                string sourcePath = markpath;
-                string sdesPath = Path.GetDirectoryName(saveFileDialog1.FileName);
-                string destinationPath = sdesPath;
+                string sourcePath = Path.GetTempPath();
+                string destinationPath = Path.GetDirectoryName(saveFileDialog1.FileName);
                 string newFilePath = Path.Combine(sourcePath, newFileName);
                 string desFilePath = Path.Combine(destinationPath, desFileName);
                 if (!Directory.Exists(destinationPath))
