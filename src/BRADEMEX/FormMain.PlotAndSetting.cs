@@ -575,7 +575,7 @@ namespace BRADEMEX
         if(Ctrl_Profile.ctrl.unitTargetStationID != ID) {
           /* Pop Box */
           bool OverWriteConfirm = QueryAction(get_local_string("Data_Check"), get_local_string("Fat_ID_Override"));
-          if(OverWriteConfirm == false && OverWriteConfirm == false) {
+          if(OverWriteConfirm == false) {
             Ctrl_Profile.ctrl.ctrlStatus = get_local_string("User_Break");
             updateStatusLabel();
             return;

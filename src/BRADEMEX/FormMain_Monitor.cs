@@ -264,12 +264,7 @@ namespace BRADEMEX
             Label[] lbl_list = new Label[] { ENG3_TM_Disp, ENG3_RH_Disp, ENG3_CO2_Disp, ENG3_PM25_Disp };
             for (int i = 0; i < 4; i++)
             {
-                switch (i)
-                {
-                    case 0: case 1: case 2: case 3:
-                        lbl_list[i].Text = values[i].ToString(DisplayFormat[i]);
-                        break;
-                }
+                lbl_list[i].Text = values[i].ToString(DisplayFormat[i]);
             }
         }
         private void ENG3_ReferDispRefresh(float[] values)
@@ -277,12 +272,7 @@ namespace BRADEMEX
             Label[] lbl_list = new Label[] { ENG3_ReferTM_Disp, ENG3_ReferRH_Disp, ENG3_ReferCO2_Disp, ENG3_ReferPM25_Disp };
             for (int i = 0; i < 4; i++)
             {
-                switch (i)
-                {
-                    case 0: case 1: case 2: case 3:
-                        lbl_list[i].Text = values[i].ToString(DisplayFormat[i]);
-                        break;
-                }
+                lbl_list[i].Text = values[i].ToString(DisplayFormat[i]);
             }
         }
         private void ENG3buttonCO2_ONOFF_Click(object sender, EventArgs e)
@@ -613,14 +603,7 @@ namespace BRADEMEX
             {
                 eng3_close_excel(excel, eng3_wBook, eng3_wSheet);
             }
-            if (flag==true)
-            {
-                return true;
-            }
-            else
-            {
-                return false;
-            }
+            return flag;
 
         }
         /// <summary>
