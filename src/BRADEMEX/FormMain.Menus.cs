@@ -111,7 +111,7 @@ namespace BRADEMEX
       // Create the new menu item.
       ToolStripMenuItem dynamicMenuItem = new ToolStripMenuItem();
       dynamicMenuItem.Name = "dynamicItem";
-      dynamicMenuItem.Tag = (string)"Specify DAC Calibration Points";
+      dynamicMenuItem.Tag = "Specify DAC Calibration Points";
       dynamicMenuItem.Text = "Set DAC Calib Points";
       // Register the Click event handler.
       dynamicMenuItem.Click += new EventHandler(Menu_Set_DAC_Points_ClickHandler);

@@ -67,14 +67,14 @@ namespace BRADEMEX
               plot_color[i] = Color.Blue;
               // Outputs fill plot slots in order, so with only output 2 enabled its value lands in
               // slot 0.
-              plot_values[i] = values[(int)OutputCfg[0].phyQuantity];
+              plot_values[i] = values[OutputCfg[0].phyQuantity];
               i++;
             }
             if(Ctrl_Profile.ctrl.unitEnableOutput2) {
               plot_quantity_name[i] = Ctrl_Profile.ctrl.physical_quantitys[Ctrl_Profile.ctrl.quantity_mb_idx_to_sel(OutputCfg[1].phyQuantity)];
               plot_quantity_unit[i] = Ctrl_Profile.ctrl.physical_quantitys_unit[Ctrl_Profile.ctrl.quantity_mb_idx_to_sel(OutputCfg[1].phyQuantity)];
               plot_color[i] = Color.Green;
-              plot_values[i] = values[(int)OutputCfg[1].phyQuantity];
+              plot_values[i] = values[OutputCfg[1].phyQuantity];
             }
             plot_init(plot_quantity_name, plot_quantity_unit, plot_color, 0, 3, 1, 0d, 100d);
             plot_add(plot_values);
@@ -112,10 +112,10 @@ namespace BRADEMEX
         if(Modbus_Poll.modbus.ReadFloat(Ctrl_Profile.ctrl.unitTargetStationID, 0, (ushort)values.Length, ref values)) {
           if(tabControlMain.SelectedIndex==0) {
             if(Ctrl_Profile.ctrl.unitEnableOutput1) {
-              display_ch1(values[(int)OutputCfg[0].phyQuantity]);
+              display_ch1(values[OutputCfg[0].phyQuantity]);
             }
             if(Ctrl_Profile.ctrl.unitEnableOutput2) {
-              display_ch2(values[(int)OutputCfg[1].phyQuantity]);
+              display_ch2(values[OutputCfg[1].phyQuantity]);
             }
           }
           else if(tabControlMain.SelectedIndex == 4) {
@@ -150,11 +150,11 @@ namespace BRADEMEX
             int i = 0;
             float[] plot_values = new float[_plot_channel_num];
             if(Ctrl_Profile.ctrl.unitEnableOutput1){
-              plot_values[i] = values[(int)OutputCfg[0].phyQuantity];
+              plot_values[i] = values[OutputCfg[0].phyQuantity];
               i++;
             }
             if(Ctrl_Profile.ctrl.unitEnableOutput2)
-              plot_values[i] = values[(int)OutputCfg[1].phyQuantity];
+              plot_values[i] = values[OutputCfg[1].phyQuantity];
             plot_add(plot_values);
           }
         }
@@ -532,9 +532,9 @@ namespace BRADEMEX
           Baro = 1013.25f;
         }
         numericUpDownAirPressure.Value = Convert.ToDecimal(Baro);
-        numericUpDownDeviceID.Value = (decimal)ID;
-        comboBoxDeviceBaudRate.SelectedIndex = (int)Baud;
-        comboBoxDeviceFrameType.SelectedIndex = (int)Frame;
+        numericUpDownDeviceID.Value = ID;
+        comboBoxDeviceBaudRate.SelectedIndex = Baud;
+        comboBoxDeviceFrameType.SelectedIndex = Frame;
         Ctrl_Profile.ctrl.ctrlStatus = "Read Setting";
       }
       else {

@@ -15,7 +15,7 @@ namespace BRADEMEX
             // Registers every display label so the user can move and resize it at run time.
             for (int i = 0; i < _LabelDisp.Length; i++)
             {
-                ControlManager.ControlMoverOrResizer.Init( (Control)_LabelDisp[i] );
+                ControlManager.ControlMoverOrResizer.Init( _LabelDisp[i] );
             }
         }
 
@@ -296,11 +296,11 @@ namespace BRADEMEX
                         {
                             if( Ctrl_Profile.ctrl.unitEnableOutput1 )
                             {
-                                display_ch1( data[ (int)OutputCfg[0].phyQuantity ] );
+                                display_ch1( data[ OutputCfg[0].phyQuantity ] );
                             }
                             if( Ctrl_Profile.ctrl.unitEnableOutput2 )
                             {
-                                display_ch2( data[ (int)OutputCfg[1].phyQuantity ] );
+                                display_ch2( data[ OutputCfg[1].phyQuantity ] );
                             }
 
                             // The channel count is 0, 1 or 2, one for each enabled output.
@@ -363,7 +363,7 @@ namespace BRADEMEX
                                     ch_name[ i ] = Ctrl_Profile.ctrl.physical_quantitys[ Ctrl_Profile.ctrl.quantity_mb_idx_to_sel( OutputCfg[ 0 ].phyQuantity ) ];
                                     ch_unit[ i ] = Ctrl_Profile.ctrl.physical_quantitys_unit[ Ctrl_Profile.ctrl.quantity_mb_idx_to_sel( OutputCfg[ 0 ].phyQuantity ) ];
                                     ch_color[ i ] = Color.Blue;
-                                    init_value[ i ] = data[ (int)OutputCfg[0].phyQuantity ];
+                                    init_value[ i ] = data[ OutputCfg[0].phyQuantity ];
                                     i++;
                                 }
                                 if( Ctrl_Profile.ctrl.unitEnableOutput2 )
@@ -371,7 +371,7 @@ namespace BRADEMEX
                                     ch_name[ i ] = Ctrl_Profile.ctrl.physical_quantitys[ Ctrl_Profile.ctrl.quantity_mb_idx_to_sel( OutputCfg[ 1 ].phyQuantity ) ];
                                     ch_unit[ i ] = Ctrl_Profile.ctrl.physical_quantitys_unit[ Ctrl_Profile.ctrl.quantity_mb_idx_to_sel( OutputCfg[ 1 ].phyQuantity ) ];
                                     ch_color[ i ] = Color.Green;
-                                    init_value[ i ] = data[ (int)OutputCfg[1].phyQuantity ];
+                                    init_value[ i ] = data[ OutputCfg[1].phyQuantity ];
                                 }
                                 plot_init( ch_name, ch_unit, ch_color, 0, 3, 1, 0d, 100d );
                                 plot_add( init_value );

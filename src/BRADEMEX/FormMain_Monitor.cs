@@ -240,9 +240,7 @@ namespace BRADEMEX
                 for (int ch = 0; ch < _plot_channel_num; ch++)
                 {
                     _record_logger_sw.Write('\t');
-                    // The cast to float makes this a floating-point division even when the buffer
-                    // is an integer type.
-                    double tmp = _plot_logger_buffer[ch] / (float)_plot_logger_interval;
+                    double tmp = _plot_logger_buffer[ch] / _plot_logger_interval;
                     if (double.IsNaN(tmp))
                     {
                         _record_logger_sw.Write("NaN");
@@ -364,14 +362,14 @@ namespace BRADEMEX
                     }
                     // The serial must already be listed on its target sheet before any cell is
                     // written; otherwise nothing is changed and false is returned.
-                    if(eng3_search_data(FilePath, ExcelSheetName[byte.Parse(ExcelNumber.ToString())], word)==false)
+                    if(eng3_search_data(FilePath, ExcelSheetName[ExcelNumber], word)==false)
                     {
                         AckAction(get_local_string("ENG3ErrorOperatorSerial"), get_local_string("SerialError"));
                         return false;
                     }
                     excel = new Microsoft.Office.Interop.Excel.ApplicationClass();
                     xBk = excel.Workbooks.Open(FilePath);
-                    Worksheet xSt = xBk.Worksheets[ExcelSheetName[byte.Parse(ExcelNumber.ToString())]] as Worksheet;
+                    Worksheet xSt = xBk.Worksheets[ExcelSheetName[ExcelNumber]] as Worksheet;
                     // ExcelPos entries 7 to 16 are base positions; each unit's values go "row"
                     // rows below them in the same column.
                     Range rng = xSt.Cells[ExcelPos[7].row + row, ExcelPos[7].col] as Range;
@@ -482,7 +480,7 @@ namespace BRADEMEX
                         ExcelNumber = ExcelNumber + 1;
                     }
                 }
-                if (eng3_search_data(ENG3ExcelFilePath, ExcelSheetName[byte.Parse(ExcelNumber.ToString())], SerialNo) == false)
+                if (eng3_search_data(ENG3ExcelFilePath, ExcelSheetName[ExcelNumber], SerialNo) == false)
                 {
                     ENG3_ErrorMessage_Disp.Text += "Write Fail\n";
                 }

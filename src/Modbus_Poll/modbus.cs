@@ -369,7 +369,7 @@ namespace Modbus_Poll
             {
                 response[0] = (byte)sp.ReadByte();
                 response[1] = (byte)sp.ReadByte();
-                if ((response[1] & 0x80) == (int)0x80)//error state
+                if ((response[1] & 0x80) == 0x80)//error state
                 {
                     System.Array.Resize<byte>(ref response, 5);
                     normalResponse = false;
@@ -503,7 +503,7 @@ namespace Modbus_Poll
                         message[8 + 2 * i] = (byte)(values[i]);
                     }
                     //Build outgoing message:
-                    BuildMessage(address, (byte)16, start, registers, ref message);
+                    BuildMessage(address, 16, start, registers, ref message);
 
                     //Send Modbus message to Serial Port:
                     SerialWrite(message, message.Length);
@@ -625,7 +625,7 @@ namespace Modbus_Poll
                     sp.DiscardInBuffer();
 
                     //Build outgoing modbus message:
-                    BuildMessage(address, (byte)3, start, registers, ref message);
+                    BuildMessage(address, 3, start, registers, ref message);
 
                     //Send modbus message to Serial Port:
                     SerialWrite(message, message.Length);
@@ -1185,7 +1185,7 @@ namespace Modbus_Poll
                     System.Array.Resize<byte>(ref response, 5 + 2 * registers);
 
                     //Build outgoing modbus message:
-                    BuildMessage(address, (byte)3, start, registers, ref message);
+                    BuildMessage(address, 3, start, registers, ref message);
 
                     //Send modbus message to Serial Port:
                     SerialWrite(message, message.Length);
