@@ -257,7 +257,7 @@ namespace BRADEMEX
     }
     private bool output1_read_config()
     {
-      if(Ctrl_Profile.ctrl.brademex_read_output_config(144, ref OutputCfg[0].phyQuantity)) {
+      if(Ctrl_Profile.ctrl.brademex_read_output_config((ushort)CTRL_PROFILE_MODBUS.OUTPUT1_QUANTITY_ID, ref OutputCfg[0].phyQuantity)) {
         Ctrl_Profile.ctrl.ctrlStatus = "Read OUT1 Config";
         try
         {
@@ -277,7 +277,7 @@ namespace BRADEMEX
     }
     private bool output2_read_config()
     {
-      if(Ctrl_Profile.ctrl.brademex_read_output_config(176, ref OutputCfg[1].phyQuantity)) {
+      if(Ctrl_Profile.ctrl.brademex_read_output_config((ushort)CTRL_PROFILE_MODBUS.OUTPUT2_QUANTITY_ID, ref OutputCfg[1].phyQuantity)) {
         Ctrl_Profile.ctrl.ctrlStatus = "Read OUT2 Config";
         comboBoxQuantity2.SelectedIndex = Ctrl_Profile.ctrl.quantity_mb_idx_to_sel(OutputCfg[1].phyQuantity);
         updateStatusLabel();
@@ -556,7 +556,7 @@ namespace BRADEMEX
       values[2] /= 2;
       Modbus_Poll.modbus.WriteUInt16(
         Ctrl_Profile.ctrl.unitTargetStationID,
-        1362,
+        (ushort)CTRL_PROFILE_MODBUS.FRONT_FILTER_TIME,
         4, values);
       Baro = (float)numericUpDownAirPressure.Value;
       ID = (ushort)numericUpDownDeviceID.Value;
@@ -570,7 +570,7 @@ namespace BRADEMEX
       ushort mnfDone = 0;
       // A unit not yet marked done (0) makes the user confirm an ID change, and in that case the
       // local target ID is left as it was.
-      if(Modbus_Poll.modbus.ReadSingleUInt16(Ctrl_Profile.ctrl.unitTargetStationID, (ushort)790, ref mnfDone) && (mnfDone == 0))
+      if(Modbus_Poll.modbus.ReadSingleUInt16(Ctrl_Profile.ctrl.unitTargetStationID, (ushort)CTRL_PROFILE_MODBUS.FACTORY_MNF_DONE, ref mnfDone) && (mnfDone == 0))
       {
         if(Ctrl_Profile.ctrl.unitTargetStationID != ID) {
           /* Pop Box */

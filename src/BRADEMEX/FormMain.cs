@@ -456,9 +456,9 @@ namespace BRADEMEX
                     // after a failure it shows whatever value was left from before.
                     flag_error |= ( !Ctrl_Profile.ctrl.brademex_get_string(64, 8, ref value) );
                     labelInfo_ModelName.Text = value;
-                    flag_error |= ( !Ctrl_Profile.ctrl.brademex_get_string(96, 8, ref value) );
+                    flag_error |= ( !Ctrl_Profile.ctrl.brademex_get_string((ushort)CTRL_PROFILE_MODBUS.UNIT_FW_VERSION, 8, ref value) );
                     labelInfo_FwVer.Text = value;
-                    flag_error |= ( !Ctrl_Profile.ctrl.brademex_get_string(80, 8, ref value) );
+                    flag_error |= ( !Ctrl_Profile.ctrl.brademex_get_string(Modbus_Map_Unit_Op.UNIT_SERIAL_NO, 8, ref value) );
                     labelInfo_SerialNo.Text = value;
                     ushort crc_calc = 0;
                     flag_error |= ( !Modbus_Poll.modbus.ReadSingleUInt16(Ctrl_Profile.ctrl.unitTargetStationID, 112, ref crc_calc) );
@@ -481,7 +481,7 @@ namespace BRADEMEX
                         // The call is followed by a direct read into factoryOutputMask, so the
                         // mask shown here comes from that read.
                         Ctrl_Profile.ctrl.brademex_factory_get_output_mask();
-                        if( !Modbus_Poll.modbus.ReadSingleUInt16(Ctrl_Profile.ctrl.unitTargetStationID, 784, ref Ctrl_Profile.ctrl.factoryOutputMask) )
+                        if( !Modbus_Poll.modbus.ReadSingleUInt16(Ctrl_Profile.ctrl.unitTargetStationID, (ushort)CTRL_PROFILE_MODBUS.FACTORY_WHICH_OUTPUT_CHANNEL_AVAILABLE, ref Ctrl_Profile.ctrl.factoryOutputMask) )
                         {
                             flag_read_ok = false;
                             labelInfo_485.Text = "N/A";
@@ -490,7 +490,7 @@ namespace BRADEMEX
                         {
                             // A cleared mask bit means the output is on. Bit 0 is OUT1, bit 1 is
                             // OUT2, and bit 0x8000 is the RS-485 line.
-                            if( (Ctrl_Profile.ctrl.factoryOutputMask & 1) == 0 )
+                            if( (Ctrl_Profile.ctrl.factoryOutputMask & (ushort)IOmode.Output1Off) == 0 )
                             {
                                 labelInfo_OUT1Label.Text = "OUT1 " + (Ctrl_Profile.ctrl.unitOutputCurrent1 ? "(CURR)" : "(VOLT)");
                             }
@@ -499,7 +499,7 @@ namespace BRADEMEX
                                 labelInfo_OUT1Label.Text = "OUT1 (OFF)";
                             }
 
-                            if( (Ctrl_Profile.ctrl.factoryOutputMask & 2) == 0 )
+                            if( (Ctrl_Profile.ctrl.factoryOutputMask & (ushort)IOmode.Output2Off) == 0 )
                             {
                                 labelInfo_OUT2Label.Text = "OUT2 " + (Ctrl_Profile.ctrl.unitOutputCurrent2 ? "(CURR)" : "(VOLT)");
                             }
@@ -519,7 +519,7 @@ namespace BRADEMEX
                         }
 
                         ushort[] channelMask = new ushort[2];
-                        if (Modbus_Poll.modbus.ReadUInt16(Ctrl_Profile.ctrl.unitTargetStationID, 786, 2, ref channelMask) == true)
+                        if (Modbus_Poll.modbus.ReadUInt16(Ctrl_Profile.ctrl.unitTargetStationID, (ushort)CTRL_PROFILE_MODBUS.FACTORY_WHICH_INPUT_CHANNEL_AVAILABLE, 2, ref channelMask) == true)
                         {
                             // Two 16-bit registers are combined, low word first. For example,
                             // {0x0044, 0x0001} gives 0x00010044.

@@ -22,7 +22,7 @@ namespace BRADEMEX
                 // Writes 0xCACA to register 40986 when the switch is active and 0xFFFF when
                 // inactive.
                 ushort value = buttonENG2_CustomSW.ActiveState ? (ushort)0xCACA : (ushort)0xFFFF;
-                if (!Modbus_Poll.modbus.WriteSingleUInt16(Ctrl_Profile.ctrl.unitTargetStationID, 40986, value))
+                if (!Modbus_Poll.modbus.WriteSingleUInt16(Ctrl_Profile.ctrl.unitTargetStationID, (ushort)CTRL_PROFILE_MODBUS.ENG2_CUSTOM_SWITCH, value))
                 {
                     buttonENG2_CustomSW.SetStateUnknown();
                 }
@@ -98,8 +98,7 @@ namespace BRADEMEX
             if (OutputCfg[0].phyQuantity != newValue)
             {
                 // The cached quantity changes only when the unit took the write.
-                // 144 is the output 1 configuration address used here; output 2 uses 176.
-                if (Ctrl_Profile.ctrl.brademex_write_output_config(144, newValue))
+                if (Ctrl_Profile.ctrl.brademex_write_output_config((ushort)CTRL_PROFILE_MODBUS.OUTPUT1_QUANTITY_ID, newValue))
                 {
                     OutputCfg[0].phyQuantity = newValue;
                     labelQuantity1.Text = Ctrl_Profile.ctrl.physical_quantitys_unit[Ctrl_Profile.ctrl.quantity_mb_idx_to_sel(OutputCfg[0].phyQuantity)];
@@ -114,7 +113,7 @@ namespace BRADEMEX
             short newValue = Ctrl_Profile.ctrl.quantity_sel_to_mb_idx(comboBoxQuantity2.SelectedIndex);
             if (OutputCfg[1].phyQuantity != newValue)
             {
-                if (Ctrl_Profile.ctrl.brademex_write_output_config(176, newValue))
+                if (Ctrl_Profile.ctrl.brademex_write_output_config((ushort)CTRL_PROFILE_MODBUS.OUTPUT2_QUANTITY_ID, newValue))
                 {
                     OutputCfg[1].phyQuantity = newValue;
                     labelQuantity2.Text = Ctrl_Profile.ctrl.physical_quantitys_unit[Ctrl_Profile.ctrl.quantity_mb_idx_to_sel(OutputCfg[1].phyQuantity)];
@@ -634,9 +633,9 @@ namespace BRADEMEX
             {
                 ushort addr = 1;
 
-                if (Modbus_Poll.modbus.ReadSingleUInt16(Ctrl_Profile.ctrl.unitTargetStationID, 128, ref addr))
+                if (Modbus_Poll.modbus.ReadSingleUInt16(Ctrl_Profile.ctrl.unitTargetStationID, (ushort)CTRL_PROFILE_MODBUS.UNIT_STATION_ID, ref addr))
                 {
-                    if(Modbus_Poll.modbus.WriteSingleUInt16(Ctrl_Profile.ctrl.unitTargetStationID, 790, 0x1))
+                    if(Modbus_Poll.modbus.WriteSingleUInt16(Ctrl_Profile.ctrl.unitTargetStationID, (ushort)CTRL_PROFILE_MODBUS.FACTORY_MNF_DONE, 0x1))
                     {
                         // If the unit reports a different station address, later polling switches
                         // to that address and the new value is saved to the settings file.
