@@ -591,10 +591,6 @@ namespace BRADEMEX
           || Ctrl_Profile.ctrl.portDataType != DataType) {
           if(Ctrl_Profile.ctrl.portRate != BaudRate
             || Ctrl_Profile.ctrl.portDataType != DataType) {
-            // The indexes follow the frame-type combo order: None, Even and Odd parity, each with
-            // one and then two stop bits.
-            Parity[] DataParity = new Parity[6] { Parity.None, Parity.None, Parity.Even, Parity.Even, Parity.Odd, Parity.Odd };
-            StopBits[] DataStopBits = new StopBits[6] { StopBits.One, StopBits.Two, StopBits.One, StopBits.Two, StopBits.One, StopBits.Two };
             timerDisplay.Stop();
             Modbus_Poll.modbus.Close();
             Ctrl_Profile.ctrl.portOpen = Modbus_Poll.modbus.IsOpen();
@@ -604,8 +600,8 @@ namespace BRADEMEX
             Ctrl_Profile.ctrl.unitTargetStationID_Last = Ctrl_Profile.ctrl.unitTargetStationID;
             Ctrl_Profile.ctrl.portRate = BaudRate;
             Ctrl_Profile.ctrl.portDataType = DataType;
-            Ctrl_Profile.ctrl.portParity = DataParity[comboBoxDeviceFrameType.SelectedIndex];
-            Ctrl_Profile.ctrl.portStopBits = DataStopBits[comboBoxDeviceFrameType.SelectedIndex];
+            Ctrl_Profile.ctrl.portParity = dataParity[comboBoxDeviceFrameType.SelectedIndex];
+            Ctrl_Profile.ctrl.portStopBits = dataStopBits[comboBoxDeviceFrameType.SelectedIndex];
             // Short pause after closing before the port is reopened with the new baud rate and
             // frame settings.
             Thread.Sleep(100);
