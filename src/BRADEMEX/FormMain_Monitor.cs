@@ -417,12 +417,7 @@ namespace BRADEMEX
 
                     excel.DisplayAlerts = false;
                     xBk.Save();
-                    xBk.Close();
-                    excel.Quit();
-
-                    System.Runtime.InteropServices.Marshal.ReleaseComObject(xSt);
-                    System.Runtime.InteropServices.Marshal.ReleaseComObject(xBk);
-                    System.Runtime.InteropServices.Marshal.ReleaseComObject(excel);
+                    eng3_close_excel(excel, xBk, xSt);
                     return true;
                 }
                 else
