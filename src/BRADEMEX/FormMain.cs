@@ -906,8 +906,8 @@ namespace BRADEMEX
                 {
                     groupBoxOut2.Enabled = false;
                 }
-                // flag_output_error is set when an enabled output's configuration read fails. The timer
-                // is enabled only when none failed.
+                // flag_output_error is set when an enabled output's configuration read fails. The
+                // timer is enabled only when none failed.
                 if( !flag_output_error )
                 {
                     timerDisplay_Enable();
