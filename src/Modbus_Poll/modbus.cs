@@ -1333,7 +1333,7 @@ namespace Modbus_Poll
         public static bool TryClose()
         {
             TryOpenNow = false;
-            if (sp.IsOpen)
+            if (sp.IsOpen || Backup_Valid)
             {
                 if (!SerialPortHw.WaitOne(SerialPortHwWaitTimeOutMilliSeconds))
                 {

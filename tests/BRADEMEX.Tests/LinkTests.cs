@@ -42,13 +42,16 @@ namespace BRADEMEX.Tests
                 Assert.True(modbus.CheckStationID);
                 Assert.Contains("station=3", File.ReadAllLines(Ini));
 
+                // Scan on a port that does not exist puts the open link back, with no error box;
                 // Cancel: what was typed is dropped, the link stays as it is.
-                Dialog(config, d =>
+                Assert.Equal("", Acks(() => Dialog(config, d =>
                 {
                     Get<NumericUpDown>(d, "numericUpDownStationID").Value = 5;
                     Get<ComboBox>(d, "comboBoxPort").Text = "/dev/other";
+                    Press(d, "buttonScan");
+                    Assert.Equal("Not found", Get<Label>(d, "labelStatus").Text);
                     Press(d, "buttonCancel");
-                });
+                })));
                 Assert.Equal(3, ctrl.unitTargetStationID);
                 Assert.Equal(unit.Port, ctrl.portName);
                 Assert.True(modbus.IsOpen());
