@@ -239,7 +239,7 @@ namespace BRADEMEX
                 for (int ch = 0; ch < _plot_channel_num; ch++)
                 {
                     _record_logger_sw.Write('\t');
-                    double tmp = _plot_logger_buffer[ch] / _plot_logger_interval;
+                    double tmp = _plot_logger_buffer[ch] / _record_interval;
                     if (double.IsNaN(tmp))
                     {
                         _record_logger_sw.Write("NaN");

@@ -194,13 +194,19 @@ namespace BRADEMEX.Tests
                         if (t == "25.5")
                             Assert.Equal(2, LogText().Split('\n').Length);
                     }
+                    // 2 samples at 10 s, then 1 s: the next line averages the 3 gathered.
+                    Tick(f);
+                    Tick(f);
+                    Get<ToolStripMenuItem>(f, "LogIntervalToolStripMenuItem_1").PerformClick();
+                    Tick(f);
                     string log = LogText();
                     string[] lines = log.Split('\n');
                     // The header, the line of the plot set-up (interval 1), then one line an interval.
                     Assert.Equal("Time\tTemperature (°C)\tHumidity (%RH)", lines[0]);
-                    Assert.Equal(4, lines.Length);
+                    Assert.Equal(5, lines.Length);
                     Assert.EndsWith("\t24.7\t45", lines[2]);
                     Assert.EndsWith("\t20\t45", lines[3]);
+                    Assert.EndsWith("\t20\t45", lines[4]);
 
                     Tab(f, 0);
                     Get<Timer>(f, "timerDisplay").Stop();
