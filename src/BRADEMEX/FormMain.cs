@@ -655,7 +655,7 @@ namespace BRADEMEX
                             labelInfo_CO2.Text = "Disabled";
                         }
 
-                        if( ( Ctrl_Profile.ctrl.factoryChannelMask & 8 ) == 0 )
+                        if( ( Ctrl_Profile.ctrl.factoryChannelMask & 16 ) == 0 )
                         {
                             // This read overwrites elements 0 and 1 of ModbusRegCalib with the two
                             // CO registers; a failed read leaves the line as it was. The

@@ -33,12 +33,12 @@ namespace BRADEMEX.Tests
         [Fact]
         public void Info_MaskBranchesAndBadDate()
         {
-            using (var unit = new Unit("784 u16 0x8006", "786 u16 0x00C2", "792 u16 1"))
+            using (var unit = new Unit("784 u16 0x8006", "786 u16 0x00CA", "792 u16 1"))
             {
                 var f = Open(unit.Port);
                 Tab(f, 3);
-                Assert.Equal("OUT1 (CURR)|OUT2 (OFF)|Disabled|Temperature (°F)|-40~125, Calib Offset: 0.90|Disabled|ORISYS-TECH (ADC OFF)|HTU21D",
-                    Texts(f, "OUT1Label", "OUT2Label", "485", "TMLabel", "TM", "RH", "CO2Module", "SensorIC"));
+                Assert.Equal("OUT1 (CURR)|OUT2 (OFF)|Disabled|Temperature (°F)|-40~125, Calib Offset: 0.90|Disabled|ORISYS-TECH (ADC OFF)|HTU21D|0~1000, Calib Points: 2.5",
+                    Texts(f, "OUT1Label", "OUT2Label", "485", "TMLabel", "TM", "RH", "CO2Module", "SensorIC", "CO"));
                 Assert.True(Get<Button>(f, "buttonInfo_Write").Enabled);
 
                 unit.Set("786 u16 0x011B", "953 u16 0x0D01");
